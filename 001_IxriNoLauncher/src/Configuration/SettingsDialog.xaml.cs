@@ -1,0 +1,12 @@
+using IxriNo.UIToolkit;
+
+namespace IxriNo.Launcher.Configuration
+{
+    public partial class SettingsDialog : IxriNoWindow
+    {
+        public SettingsDialog()
+        {
+            InitializeComponent();
+        }
+    }
+}

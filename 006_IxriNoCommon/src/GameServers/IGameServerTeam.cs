@@ -1,0 +1,13 @@
+namespace IxriNo.Common.GameServers
+{
+    /// <summary>
+    ///     Defines a game server team.
+    /// </summary>
+    public interface IGameServerTeam
+    {
+        /// <summary>
+        ///     Get the team name.
+        /// </summary>
+        string Name { get; }
+    }
+}

@@ -1,0 +1,26 @@
+using System.IO;
+
+namespace IxriNo.TALROVEX.Chunks
+{
+    /// <summary>
+    /// Base of the chunk tree. Size excludes the 8-byte header written before each chunk.
+    /// </summary>
+    public abstract class Chunk : IChunk
+    {
+        public abstract uint ChunkType { get; }
+        public abstract uint Size { get; }
+        public string ChunkName { get; }
+
+        public abstract bool HasChildren { get; }
+
+        public abstract void Read(Stream source, uint bytes);
+        public abstract void Write(Stream dest);
+
+        public IContainerChunk Parent { get; internal set; }
+
+        protected Chunk(string name)
+        {
+            ChunkName = name;
+        }
+    }
+}
