@@ -32,12 +32,10 @@ namespace IxriNo.Utilities
         private static void LoadData()
         {
             var exefilename = Assembly.GetEntryAssembly().Location;
-            directory = Path.GetDirectoryName(exefilename) + @"\";
+            directory = Path.GetDirectoryName(exefilename) + Path.DirectorySeparatorChar;
             filename = Path.GetFileName(exefilename);
 
-            // Looks up the bare file name, which resolves against the current working directory
-            // rather than the exe folder.
-            FileVersionInfo info = FileVersionInfo.GetVersionInfo(filename);
+            FileVersionInfo info = FileVersionInfo.GetVersionInfo(exefilename);
             // Throws if the file version string is missing or not in dotted numeric form.
             version = new Version(info.FileVersion);
             companyName = info.CompanyName;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using IxriNo.Utilities.Environment;
 
 namespace IxriNo.Utilities
 {
@@ -17,6 +18,7 @@ namespace IxriNo.Utilities
             try
             {
                 var devMode = default(NativeMethods.DisplayDeviceMode);
+                devMode.dmSize = (short)Marshal.SizeOf<NativeMethods.DisplayDeviceMode>();
                 // Mode indexes start at 0 and the loop stops at the first index the call rejects.
                 for (int i = 0; NativeMethods.EnumDisplaySettings(null, i, ref devMode); ++i)
                 {
@@ -35,6 +37,12 @@ namespace IxriNo.Utilities
             }
 
             return resolutions;
+        }
+
+        /// <summary> Returns the application's folder in the user's documents. </summary>
+        public static string GetDocumentsFolder()
+        {
+            return new ApplicationPaths(new ApplicationInfo()).DocumentsDirectory;
         }
 
         /// <summary>
@@ -87,6 +95,44 @@ namespace IxriNo.Utilities
             [DllImport("user32.dll", CallingConvention = CallingConvention.Winapi)]
             [return: MarshalAs(UnmanagedType.Bool)]
             public static extern bool EnumDisplaySettings([MarshalAs(UnmanagedType.LPTStr)] string? lpszDeviceName, [MarshalAs(UnmanagedType.I4)] int iModeNum, ref DisplayDeviceMode lpDevMode, uint dwFlags = 0);
+
+            /// <summary> The DEVMODE structure that EnumDisplaySettings fills; dmSize must be set before the call. </summary>
+            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+            public struct DisplayDeviceMode
+            {
+                [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+                public string dmDeviceName;
+                public short dmSpecVersion;
+                public short dmDriverVersion;
+                public short dmSize;
+                public short dmDriverExtra;
+                public int dmFields;
+                public int dmPositionX;
+                public int dmPositionY;
+                public int dmDisplayOrientation;
+                public int dmDisplayFixedOutput;
+                public short dmColor;
+                public short dmDuplex;
+                public short dmYResolution;
+                public short dmTTOption;
+                public short dmCollate;
+                [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+                public string dmFormName;
+                public short dmLogPixels;
+                public int dmBitsPerPel;
+                public int dmPelsWidth;
+                public int dmPelsHeight;
+                public int dmDisplayFlags;
+                public int dmDisplayFrequency;
+                public int dmICMMethod;
+                public int dmICMIntent;
+                public int dmMediaType;
+                public int dmDitherType;
+                public int dmReserved1;
+                public int dmReserved2;
+                public int dmPanningWidth;
+                public int dmPanningHeight;
+            }
         }
     }
 }

@@ -11,7 +11,7 @@ namespace IxriNo.Utilities
         /// <param name="stream"> The stream to read from. </param>
         /// <param name="numBytes"> The number of bytes to read. </param>
         /// <returns> An array containing the read bytes. </returns>
-        public static byte[] ReadBytes(Stream stream, int numBytes)
+        public static byte[] ReadBytes(this Stream stream, int numBytes)
         {
             if (stream == null)
             {
@@ -39,7 +39,7 @@ namespace IxriNo.Utilities
         /// <summary> Reads a boolean value as a single byte, where 0 is false and 1 is true. </summary>
         /// <param name="stream"> The stream to read from. </param>
         /// <returns> The value. </returns>
-        public static bool ReadBool(Stream stream)
+        public static bool ReadBool(this Stream stream)
         {
             // Any nonzero byte reads as true, not only 1.
             return ReadUInt8(stream) > 0;
@@ -48,7 +48,7 @@ namespace IxriNo.Utilities
         /// <summary> Reads an unsigned 8-bit integer. </summary>
         /// <param name="stream"> The stream to read from. </param>
         /// <returns> The integer. </returns>
-        public static byte ReadUInt8(Stream stream)
+        public static byte ReadUInt8(this Stream stream)
         {
             return ReadBytes(stream, 1)[0];
         }
@@ -56,7 +56,7 @@ namespace IxriNo.Utilities
         /// <summary> Reads an unsigned 16-bit integer. </summary>
         /// <param name="stream"> The stream to read from. </param>
         /// <returns> The integer. </returns>
-        public static ushort ReadUInt16(Stream stream)
+        public static ushort ReadUInt16(this Stream stream)
         {
             // BitConverter uses the machine byte order, so data is only portable between machines
             // with the same endianness.
@@ -66,7 +66,7 @@ namespace IxriNo.Utilities
         /// <summary> Reads an unsigned 32-bit integer. </summary>
         /// <param name="stream"> The stream to read from. </param>
         /// <returns> The integer. </returns>
-        public static uint ReadUInt32(Stream stream)
+        public static uint ReadUInt32(this Stream stream)
         {
             return BitConverter.ToUInt32(ReadBytes(stream, 4), 0);
         }
@@ -74,7 +74,7 @@ namespace IxriNo.Utilities
         /// <summary> Reads a signed 32-bit integer. </summary>
         /// <param name="stream"> The stream to read from. </param>
         /// <returns> The integer. </returns>
-        public static int ReadInt32(Stream stream)
+        public static int ReadInt32(this Stream stream)
         {
             return BitConverter.ToInt32(ReadBytes(stream, 4), 0);
         }
@@ -82,7 +82,7 @@ namespace IxriNo.Utilities
         /// <summary> Reads a 32-bit floating point value. </summary>
         /// <param name="stream"> The stream to read from. </param>
         /// <returns> The value. </returns>
-        public static float ReadFloat(Stream stream)
+        public static float ReadFloat(this Stream stream)
         {
             return BitConverter.ToSingle(ReadBytes(stream, 4), 0);
         }
@@ -90,7 +90,7 @@ namespace IxriNo.Utilities
         /// <summary> Reads a 64-bit floating point value. </summary>
         /// <param name="stream"> The stream to read from. </param>
         /// <returns> The value. </returns>
-        public static double ReadDouble(Stream stream)
+        public static double ReadDouble(this Stream stream)
         {
             return BitConverter.ToDouble(ReadBytes(stream, 8), 0);
         }
@@ -99,7 +99,7 @@ namespace IxriNo.Utilities
         /// <param name="stream"> The stream to read from. </param>
         /// <param name="length"> The length of the string to read in bytes. </param>
         /// <returns> The string. </returns>
-        public static string ReadString(Stream stream, int length)
+        public static string ReadString(this Stream stream, int length)
         {
             return ReadString(stream, length, Encoding.UTF8);
         }
@@ -108,7 +108,7 @@ namespace IxriNo.Utilities
         /// <param name="stream"> The stream to read from. </param>
         /// <param name="length"> The length of the string to read in bytes. </param>
         /// <returns> The string. </returns>
-        public static string ReadString(Stream stream, uint length)
+        public static string ReadString(this Stream stream, uint length)
         {
             // A length above int.MaxValue becomes negative in the cast and is rejected by
             // ReadBytes.
@@ -123,7 +123,7 @@ namespace IxriNo.Utilities
         /// the length of the string to read.
         /// </param>
         /// <returns> The string. </returns>
-        public static string ReadString(Stream stream, int length, Encoding encoding)
+        public static string ReadString(this Stream stream, int length, Encoding encoding)
         {
             if (encoding == null)
             {
@@ -143,7 +143,7 @@ namespace IxriNo.Utilities
         /// the length of the string to read.
         /// </param>
         /// <returns> The string. </returns>
-        public static string ReadString(Stream stream, uint length, Encoding encoding)
+        public static string ReadString(this Stream stream, uint length, Encoding encoding)
         {
             return ReadString(stream, (int)length, encoding);
         }
@@ -155,7 +155,7 @@ namespace IxriNo.Utilities
         /// <param name="nBytes">
         /// The number of bytes to write. If this is 0, the rest of the buffer will be written.
         /// </param>
-        public static void WriteBytes(Stream stream, byte[] buffer, int offset = 0, int nBytes = 0)
+        public static void WriteBytes(this Stream stream, byte[] buffer, int offset = 0, int nBytes = 0)
         {
             if (stream == null)
             {
@@ -181,7 +181,7 @@ namespace IxriNo.Utilities
         /// <summary> Writes a boolean value to the stream, as a single byte </summary>
         /// <param name="stream"> The stream to write to. </param>
         /// <param name="value"> The value. </param>
-        public static void WriteBool(Stream stream, bool value)
+        public static void WriteBool(this Stream stream, bool value)
         {
             // True is always written as 1, which ReadBool reads back as true.
             WriteUInt8(stream, value ? (byte)1 : (byte)0);
@@ -190,7 +190,7 @@ namespace IxriNo.Utilities
         /// <summary> Writes an unsigned 8-bit integer to the stream. </summary>
         /// <param name="stream"> The stream to write to. </param>
         /// <param name="value"> The value. </param>
-        public static void WriteUInt8(Stream stream, byte value)
+        public static void WriteUInt8(this Stream stream, byte value)
         {
             WriteBytes(stream, new[] { value });
         }
@@ -198,7 +198,7 @@ namespace IxriNo.Utilities
         /// <summary> Writes an unsigned 16-bit integer to the stream. </summary>
         /// <param name="stream"> The stream to write to. </param>
         /// <param name="value"> The value. </param>
-        public static void WriteUInt16(Stream stream, ushort value)
+        public static void WriteUInt16(this Stream stream, ushort value)
         {
             // Written in machine byte order, so it mirrors ReadUInt16 on the same machine.
             WriteBytes(stream, BitConverter.GetBytes(value));
@@ -207,7 +207,7 @@ namespace IxriNo.Utilities
         /// <summary> Writes an unsigned 32-bit integer to the stream. </summary>
         /// <param name="stream"> The stream to write to. </param>
         /// <param name="value"> The value. </param>
-        public static void WriteUInt32(Stream stream, uint value)
+        public static void WriteUInt32(this Stream stream, uint value)
         {
             WriteBytes(stream, BitConverter.GetBytes(value));
         }
@@ -215,7 +215,7 @@ namespace IxriNo.Utilities
         /// <summary> Writes a signed 32-bit integer to the stream. </summary>
         /// <param name="stream"> The stream to write to. </param>
         /// <param name="value"> The value. </param>
-        public static void WriteInt32(Stream stream, int value)
+        public static void WriteInt32(this Stream stream, int value)
         {
             WriteBytes(stream, BitConverter.GetBytes(value));
         }
@@ -223,7 +223,7 @@ namespace IxriNo.Utilities
         /// <summary> Writes a 32-bit floating point value to the stream. </summary>
         /// <param name="stream"> The stream to write to. </param>
         /// <param name="value"> The value. </param>
-        public static void WriteFloat(Stream stream, float value)
+        public static void WriteFloat(this Stream stream, float value)
         {
             WriteBytes(stream, BitConverter.GetBytes(value));
         }
@@ -231,7 +231,7 @@ namespace IxriNo.Utilities
         /// <summary> Writes a 64-bit floating point value to the stream. </summary>
         /// <param name="stream"> The stream to write to. </param>
         /// <param name="value"> The value. </param>
-        public static void WriteDouble(Stream stream, double value)
+        public static void WriteDouble(this Stream stream, double value)
         {
             WriteBytes(stream, BitConverter.GetBytes(value));
         }
@@ -239,7 +239,7 @@ namespace IxriNo.Utilities
         /// <summary> Writes a string to the stream, encoded in UTF-8. </summary>
         /// <param name="stream"> The stream to write to. </param>
         /// <param name="value"> The string to write. </param>
-        public static void WriteString(Stream stream, string value)
+        public static void WriteString(this Stream stream, string value)
         {
             WriteString(stream, value, Encoding.UTF8);
         }
@@ -248,7 +248,7 @@ namespace IxriNo.Utilities
         /// <param name="stream"> The stream to write to. </param>
         /// <param name="value"> The string to write. </param>
         /// <param name="encoding"> The encoding to use. </param>
-        public static void WriteString(Stream stream, string value, Encoding encoding)
+        public static void WriteString(this Stream stream, string value, Encoding encoding)
         {
             if (encoding == null)
             {

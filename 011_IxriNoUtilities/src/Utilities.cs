@@ -19,7 +19,7 @@ namespace IxriNo.Utilities
         {
             lock (ms_errorLogLock)
             {
-                string folder = OS.GetDocumentsFolder();
+                string folder = OperatingSystemApi.GetDocumentsFolder();
                 Directory.CreateDirectory(folder);
 
                 using (StreamWriter LogFile = File.AppendText(Path.Combine(folder, "errors.log")))
@@ -46,7 +46,7 @@ namespace IxriNo.Utilities
                     else
                     {
                         LogFile.WriteLine("    Stack Trace;");
-                        LogFile.Write(e.StackTrace + Environment.NewLine);
+                        LogFile.Write(e.StackTrace + System.Environment.NewLine);
                     }
                 }
             }
@@ -59,7 +59,7 @@ namespace IxriNo.Utilities
         /// <returns></returns>
         static public string ChecksumFile(String file)
         {
-            return Hashing.SHA256_Hex_File(file);
+            return Hashing.Sha256HashFileAsHex(file);
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ namespace IxriNo.Utilities
         }
 
 
-        private static string GetEntryPath(string outputDirectory, string entryName)
+        internal static string GetEntryPath(string outputDirectory, string entryName)
         {
             string root = Path.GetFullPath(outputDirectory);
             // The trailing separator keeps a sibling such as "out2" from passing the prefix check

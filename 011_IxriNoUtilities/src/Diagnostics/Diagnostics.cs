@@ -5,6 +5,16 @@ namespace IxriNo.Utilities.Diagnostics
 {
 	public class Diagnostics : IDiagnostics
 	{
+		public void LogInfo(string message)
+		{
+			Log(LogSeverity.Information, message, (Exception)null);
+		}
+
+		public void LogWarning(string message, Exception exception = null)
+		{
+			Log(LogSeverity.Warning, message, exception);
+		}
+
 		public void LogError(string message, params object[] args)
 		{
 			Log(LogSeverity.Error, message, args);

@@ -8,8 +8,7 @@ using System.Security.Cryptography;
 namespace IxriNo.Utilities.IO
 {
     /// <summary>
-    /// Computes SHA-256 digests as uppercase hex strings; the algorithm argument does not change
-    /// which hash is used.
+    /// Computes SHA-256 or MD5 digests, as the algorithm argument asks, as uppercase hex strings.
     /// </summary>
     public class ChecksumGenerator : IChecksumGenerator
     {
@@ -29,7 +28,7 @@ namespace IxriNo.Utilities.IO
         {
             return HashToHexString(await Task.Run(() =>
             {
-                using (SHA256 hashAlg = SHA256.Create())
+                using (HashAlgorithm hashAlg = algorithm == ChecksumAlgorithm.Md5 ? MD5.Create() : SHA256.Create())
                 {
                     var buffer = new byte[1024 * 10];
                     // A negative length means hash to end of stream; zero hashes nothing and

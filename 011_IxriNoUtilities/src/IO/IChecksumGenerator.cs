@@ -13,6 +13,7 @@ namespace IxriNo.Utilities.IO
         /// Default is an alias of Sha256, so both compare equal.
         /// </summary>
         Default = Sha256,
+        Md5,
     }
 
     public interface IChecksumGenerator

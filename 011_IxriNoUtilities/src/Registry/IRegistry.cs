@@ -23,6 +23,21 @@ namespace IxriNo.Utilities.Registry
         Registry64
     }
 
+    /// <summary>
+    /// Kinds of registry value, as Microsoft.Win32.RegistryValueKind names them.
+    /// </summary>
+    public enum RegistryValueKind
+    {
+        None,
+        Unknown,
+        String,
+        ExpandString,
+        Binary,
+        DWord,
+        MultiString,
+        QWord
+    }
+
     public interface IRegistry
     {
         /// <summary>

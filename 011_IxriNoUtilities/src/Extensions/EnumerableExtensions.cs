@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace IxriNo.Utilities
+namespace IxriNo.Utilities.Extensions
 {
     public static class EnumerableExtensions
     {

@@ -4,77 +4,78 @@ using System.Linq;
 using System.IO;
 using IxriNo.Utilities.Extensions;
 
-namespace IxriNo.Utilities
+namespace IxriNo.Utilities.Ini
 {
+    /// <summary>
+    /// Holds one bracketed section; setting names are unique within it, and a later Set
+    /// replaces the earlier value.
+    /// </summary>
+    public class IniSection
+    {
+        private Dictionary<string, string> settings;
+        public IEnumerable<KeyValuePair<string, string>> Settings
+        {
+            get { return this.settings; }
+        }
+        public string Name { get; internal set; }
+        public IniSection(string name)
+        {
+            this.Name = name;
+            this.settings = new Dictionary<string, string>();
+        }
+
+        /// <summary>
+        /// A stored pair whose key and value are both null cannot be told apart from "not
+        /// found", so it yields the default.
+        /// </summary>
+        public string Get(string settingName, string defaultValue = null)
+        {
+            var s = (from setting in this.Settings
+                     where setting.Key == settingName
+                     select setting).FirstOrDefault();
+
+            if (!s.Equals(default(KeyValuePair<string, string>))) return s.Value;
+
+            return defaultValue;
+        }
+
+        public void Set(string setting, string value)
+        {
+            settings[setting] = value;
+        }
+
+        public void Delete(string setting)
+        {
+            settings.Remove(setting);
+        }
+
+    }
+
     /// <summary>
     /// Simple INI file handler.
     /// </summary>
-    public class INIFile
+    public class IniFile
     {
-        /// <summary>
-        /// Holds one bracketed section; setting names are unique within it, and a later Set
-        /// replaces the earlier value.
-        /// </summary>
-        public class Section
-        {
-            private Dictionary<string, string> settings;
-            public IEnumerable<KeyValuePair<string, string>> Settings
-            {
-                get { return this.settings; }
-            }
-            public string Name { get; internal set; }
-            public Section(string name)
-            {
-                this.Name = name;
-                this.settings = new Dictionary<string, string>();
-            }
-
-            /// <summary>
-            /// A stored pair whose key and value are both null cannot be told apart from "not
-            /// found", so it yields the default.
-            /// </summary>
-            public string Get(string settingName, string defaultValue = null)
-            {
-                var s = (from setting in this.Settings
-                         where setting.Key == settingName
-                         select setting).FirstOrDefault();
-
-                if (!s.Equals(default(KeyValuePair<string, string>))) return s.Value;
-
-                return defaultValue;
-            }
-
-            public void Set(string setting, string value)
-            {
-                settings[setting] = value;
-            }
-
-            public void Delete(string setting)
-            {
-                settings.Remove(setting);
-            }
-
-        }
         /// <summary>
         /// A list keeps sections in insertion order so Save writes them back in the order they were
         /// read or added.
         /// </summary>
-        private List<Section> sections;
+        private List<IniSection> sections;
 
-        public IEnumerable<Section> Sections
+        public IEnumerable<IniSection> Sections
         {
             get { return this.sections; }
         }
 
-        public INIFile()
+        public IniFile()
         {
-            this.sections = new List<Section>();
+            this.sections = new List<IniSection>();
         }
 
         /// <summary>
         /// Returns the first section with a matching name, or null; names compare case-sensitively.
         /// </summary>
-        public Section GetSection(string sectionName)
+        public IniSection GetSection(string sectionName)
         {
             return (from s in Sections where s.Name == sectionName select s).FirstOrDefault();
         }
@@ -96,7 +97,7 @@ namespace IxriNo.Utilities
 
             if (null == s)
             {
-                s = new Section(sectionName);
+                s = new IniSection(sectionName);
                 this.sections.Add(s);
             }
 
@@ -112,7 +113,7 @@ namespace IxriNo.Utilities
         /// <summary>
         /// Any failure, including a missing file, returns null rather than throwing.
         /// </summary>
-        public static INIFile LoadFromFile(string filename)
+        public static IniFile LoadFromFile(string filename)
         {
             try
             {
@@ -132,11 +133,11 @@ namespace IxriNo.Utilities
         /// the first one, so "a=b=c" gives key "a" and value "b=c". Lines without '=' are dropped.
         /// Any failure returns null.
         /// </summary>
-        public static INIFile Load(Stream stream)
+        public static IniFile Load(Stream stream)
         {
             try
             {
-                INIFile inifile = new INIFile();
+                IniFile inifile = new IniFile();
                 string line;
                 string sectionname = "";
 
@@ -175,14 +176,13 @@ namespace IxriNo.Utilities
         }
 
         /// <summary>
-        /// OpenWrite does not truncate, so a shorter output leaves trailing bytes of the old file
-        /// behind it.
+        /// Replaces the whole file; any failure returns false.
         /// </summary>
         public bool SaveToFile(string filename)
         {
             try
             {
-                using (FileStream outputstream = File.OpenWrite(filename))
+                using (FileStream outputstream = File.Create(filename))
                     return Save(outputstream);
             }
             catch (Exception)
