@@ -18,11 +18,10 @@ namespace IxriNo.Utilities
                 throw new ArgumentNullException(nameof(stream));
             }
 
-            // Zero or negative counts are rejected, so callers cannot read empty fields with this
-            // method.
-            if (numBytes <= 0)
+            // Negative counts are rejected; zero reads an empty field.
+            if (numBytes < 0)
             {
-                throw new ArgumentException("nBytes must be > 0", nameof(numBytes));
+                throw new ArgumentException("nBytes must be >= 0", nameof(numBytes));
             }
 
             byte[] buf = new byte[numBytes];

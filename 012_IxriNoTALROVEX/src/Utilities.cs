@@ -92,6 +92,7 @@ namespace IxriNo.TALROVEX
                 {
                     MemoryStream file = new MemoryStream();
                     s.CopyTo(file);
+                    file.Seek(0, SeekOrigin.Begin);
                     return file;
                 }
             }

@@ -234,7 +234,7 @@ namespace IxriNo.TALROVEX.Armour
                 // chance of zero is not written.
                 if (warhead.SpecialDamage != null)
                 {
-                    ini.SetSetting("Special_Damage_Types", warhead.Name, warhead.SpecialDamage.Type.ToString());
+                    ini.SetSetting("Special_Damage_Type", warhead.Name, warhead.SpecialDamage.Type.ToString());
                     ini.SetSetting("Special_Damage_Probability", warhead.Name, warhead.SpecialDamageChance.ToInvariantString());
                 }
 

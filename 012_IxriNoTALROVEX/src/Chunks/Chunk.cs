@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 
 namespace IxriNo.TALROVEX.Chunks
 {
@@ -17,6 +18,12 @@ namespace IxriNo.TALROVEX.Chunks
         public abstract void Write(Stream dest);
 
         public IContainerChunk Parent { get; internal set; }
+
+        static Chunk()
+        {
+            // Names and strings in these formats use code page 1252.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
 
         protected Chunk(string name)
         {

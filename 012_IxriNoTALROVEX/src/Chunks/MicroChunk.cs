@@ -10,7 +10,7 @@ public abstract class MicroChunk<TValueType>:MicroChunkBase
 {
     public override Type Type => typeof(TValueType);
 
-    public TValueType Value { get; set; }
+    public virtual TValueType Value { get; set; }
 
     internal MicroChunk(MicroChunkHeader header, string name, TValueType defaultValue):base(header, name)
     {

@@ -10,9 +10,14 @@ namespace IxriNo.TALROVEX.Chunks
     /// Payload is a run of micro chunks, each with a one-byte ID and a one-byte size, so a micro
     /// chunk holds at most 255 bytes.
     /// </summary>
-    public abstract class MicroDataChunk<F> : DataChunk<F> where F : IChunkFactory<F>, new()
+    public abstract class MicroDataChunk : DataChunk
     {
         protected List<IMicroChunk> m_microChunks;
+        // The micro chunks in the order they were read, so they are written back as the file gave
+        // them; a chunk that was never read writes every registered one.
+        private List<IMicroChunk> mReadMicroChunks;
+
+        private IEnumerable<IMicroChunk> WrittenMicroChunks => mReadMicroChunks ?? m_microChunks;
 
         protected MicroDataChunk(string name) : base(name)
         {
@@ -27,8 +32,10 @@ namespace IxriNo.TALROVEX.Chunks
         public IMicroChunk FindMicroChunk(byte id)
         {
             return MicroChunks.
-                    FirstOrDefault(mc => mc.ID == id);
+                    FirstOrDefault(mc => mc.Id == id);
         }
+
+        public T FindMicroChunk<T>(byte id) where T : class, IMicroChunk => FindMicroChunk(id) as T;
 
         public override bool HasChildren
         {
@@ -43,7 +50,7 @@ namespace IxriNo.TALROVEX.Chunks
             get
             {
                 // Each entry adds 2 header bytes; two entries of 4 and 6 bytes give 14.
-                return (uint)MicroChunks.Sum(mc => mc.Size + sizeof(byte) + sizeof(byte));
+                return (uint)WrittenMicroChunks.Sum(mc => mc.Size + sizeof(byte) + sizeof(byte));
             }
         }
 
@@ -60,24 +67,34 @@ namespace IxriNo.TALROVEX.Chunks
         {
             long startPosition = source.Position;
 
+            mReadMicroChunks = new List<IMicroChunk>();
             uint byteCount = 0;
             // Loops on declared sizes; any overrun past bytes is caught by the position check in
             // DataChunk.Read.
             while (byteCount < bytes)
             {
                 MicroChunkHeader mcHeader = new MicroChunkHeader();
-                mcHeader.ID = StreamIO.ReadUInt8(source);
+                mcHeader.Id = StreamIO.ReadUInt8(source);
                 mcHeader.Size = StreamIO.ReadUInt8(source);
-                IMicroChunk microChunk = FindMicroChunk(mcHeader.ID);
+                IMicroChunk microChunk = FindMicroChunk(mcHeader.Id);
                 // Unrecognised IDs are registered as they are met, so they are written back and
                 // repeated IDs reuse the same entry.
                 if (microChunk == null)
                 {
-                    microChunk = new UnknownMicroChunk(mcHeader.ID);
+                    microChunk = new UnknownMicroChunk(mcHeader.Id);
                     RegisterMicroChunk(microChunk);
                 }
                 microChunk.Read(mcHeader, source);
+                mReadMicroChunks.Add(microChunk);
                 byteCount += (2u + mcHeader.Size);
+            }
+        }
+
+        protected override void WriteData(Stream dest)
+        {
+            foreach (IMicroChunk microChunk in WrittenMicroChunks)
+            {
+                microChunk.Write(dest);
             }
         }
     }

@@ -8,7 +8,7 @@ namespace IxriNo.TALROVEX.Chunks;
 /// Fixed-size chunk whose value is read and written by the given stream delegates; the header size
 /// must match the bytes those delegates use.
 /// </summary>
-public abstract class SimpleMicroChunk<TValueType>:FixedSizeMicroChunk<TValueType> where TValueType : struct
+public abstract class SimpleMicroChunk<TValueType>:FixedSizeMicroChunk<TValueType>
 {
     private readonly Func<Stream, TValueType> mReadDelegate;
     private readonly Action<Stream, TValueType> mWriteDelegate;

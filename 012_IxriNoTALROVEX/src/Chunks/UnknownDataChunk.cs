@@ -19,6 +19,13 @@ namespace IxriNo.TALROVEX.Chunks
 
         protected override void ReadData(Stream source, uint bytes)
         {
+            // Rejects sizes that cannot be an array length or that exceed what remains in a
+            // seekable stream, before allocating.
+            if (bytes > int.MaxValue || (source.CanSeek && bytes > source.Length - source.Position))
+            {
+                throw new IOException("Chunked file appears to be corrupted");
+            }
+
             // Data is null before Read, so Size and Write throw.
             Data = new byte[bytes];
 

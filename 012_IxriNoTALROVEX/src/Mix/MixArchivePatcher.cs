@@ -167,7 +167,10 @@ namespace IxriNo.TALROVEX.Mix
 
         private static IPatchInfo ParsePatchInfo(IFileArchiveEntry patchInfo)
         {
-            return JsonSerializer.Deserialize<PatchInfoDtoV2>(patchInfo.OpenRead());
+            using (var s = patchInfo.OpenRead())
+            {
+                return JsonSerializer.Deserialize<PatchInfoDtoV2>(s);
+            }
         }
 
         private static IPatchInfo ParseLegacyPatchInfo(IFileArchiveEntry patchInfo)

@@ -1,5 +1,4 @@
 using System;
-using IxriNo.Utilities.Chunks;
 
 namespace IxriNo.TALROVEX.Chunks.DDB
 {

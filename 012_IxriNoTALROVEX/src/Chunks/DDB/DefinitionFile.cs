@@ -1,5 +1,4 @@
 using System.Linq;
-using IxriNo.Utilities.Chunks;
 
 namespace IxriNo.TALROVEX.Chunks.DDB
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IxriNo.Utilities.Chunks;
 
 namespace IxriNo.TALROVEX.Chunks.DDB
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using IxriNo.Utilities.Chunks;
 
 namespace IxriNo.TALROVEX.Chunks.DDB
 {

@@ -230,12 +230,12 @@ namespace IxriNo.TALROVEX.Chunks.DDB
         /// </summary>
         protected override void ReadData(System.IO.Stream source, uint bytes)
         {
-            Pointer = Utilities.StreamIO.ReadUInt32(source);
+            Pointer = IxriNo.Utilities.StreamIO.ReadUInt32(source);
         }
 
         protected override void WriteData(System.IO.Stream dest)
         {
-            Utilities.StreamIO.WriteUInt32(dest, Pointer);
+            IxriNo.Utilities.StreamIO.WriteUInt32(dest, Pointer);
         }
     }
     

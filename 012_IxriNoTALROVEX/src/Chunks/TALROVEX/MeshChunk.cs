@@ -56,7 +56,7 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX
 		internal MeshChunk(string name, ContainerChunk<TALROVEXChunkFactory> parent)
 			: base("Mesh")
 		{
-			AddChild(new MeshHeaderChunk() { MeshName = name });
+			AddChild(new MeshHeaderChunk() { MeshName = name, ContainerName = string.Empty });
 			AddChild(new MeshVerticiesChunk());
 			AddChild(new MeshTrianglesChunk());
 			Parent = parent;

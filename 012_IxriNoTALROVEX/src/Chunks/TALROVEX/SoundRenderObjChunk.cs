@@ -164,7 +164,7 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX
       // This loop writes the padding that brings the block up to the 56-byte Size.
       for (var i = 0; i < cPaddingLength; ++i)
       {
-        StreamIO.WriteBytes(dest, new byte[cPaddingLength], 0, 0);
+        StreamIO.WriteUInt8(dest, 0);
       }
     }
 

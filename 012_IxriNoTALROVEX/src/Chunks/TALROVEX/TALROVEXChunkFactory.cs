@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using IxriNo.Model3D.Chunks;
-using IxriNo.Utilities.Chunks;
 
 namespace IxriNo.TALROVEX.Chunks.TALROVEX
 {
@@ -56,11 +54,11 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX
             { 0x0101,   new ChunkFactoryRegistrant<HierarchyHeaderChunk>()},
             { 0x0102,   new ChunkFactoryRegistrant<HierarchyPivotChunk>()},
             { 0x0103,   new ChunkFactoryRegistrant<HierarchyPivotFixupChunk>()},
-            { 0x0200,   new ChunkFactoryRegistrant<AnimationChunk>()},
-            { 0x0201,   new ChunkFactoryRegistrant<AnimationHeaderChunk>()},
-            { 0x0202,   new ChunkFactoryRegistrant<AnimationChannelChunk>()},
-            { 0x0203,   new ChunkFactoryRegistrant<AnimationBitChannelChunk>() },
-            { 0x0500,   new ChunkFactoryRegistrant<EmitterChunk>()},
+            { 0x0200,   new SimpleContainerChunkFactoryRegistrant<TALROVEXChunkFactory>(0x0200, "Animation") },
+            { 0x0201,   new SimpleDataChunkFactoryRegistrant(0x0201, "Animation Header") },
+            { 0x0202,   new SimpleDataChunkFactoryRegistrant(0x0202, "Animation Channel") },
+            { 0x0203,   new SimpleDataChunkFactoryRegistrant(0x0203, "Animation Bit Channel") },
+            { 0x0500,   new SimpleContainerChunkFactoryRegistrant<TALROVEXChunkFactory>(0x0500, "Emitter") },
             { 0x0501,   new ChunkFactoryRegistrant<EmitterHeaderChunk>()},
             { 0x0502,   new ChunkFactoryRegistrant<EmitterUserInfoChunk>()},
             { 0x0503,   new ChunkFactoryRegistrant<EmitterInfoChunk>()},
@@ -70,9 +68,9 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX
             { 0x050A,   new SimpleDataChunkFactoryRegistrant(0x050A, "Emitter Rotation Key Frames")},
             { 0x050B,   new SimpleDataChunkFactoryRegistrant(0x050B, "Emitter Frame Key Frames")},
             { 0x050C,   new SimpleDataChunkFactoryRegistrant(0x050C, "Emitter Blur Time Key Frames")},
-            { 0x0600,   new ChunkFactoryRegistrant<AggregateChunk>() },
-            { 0x0601,   new ChunkFactoryRegistrant<AggregateHeaderChunk>() },
-            { 0x0602,   new ChunkFactoryRegistrant<AggregateInfoChunk>() },
+            { 0x0600,   new SimpleContainerChunkFactoryRegistrant<TALROVEXChunkFactory>(0x0600, "Aggregate") },
+            { 0x0601,   new SimpleDataChunkFactoryRegistrant(0x0601, "Aggregate Header") },
+            { 0x0602,   new SimpleDataChunkFactoryRegistrant(0x0602, "Aggregate Info") },
             { 0x0700,   new ChunkFactoryRegistrant<HLODChunk>() },
             { 0x0701,   new ChunkFactoryRegistrant<HLODHeaderChunk>() },
             { 0x0702,   new ChunkFactoryRegistrant<HLODArrayChunk>() },
