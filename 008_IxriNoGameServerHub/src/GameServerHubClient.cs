@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
-using IxriNo.GameServerHub.Common;
 using IxriNo.GameServerHub.Dtos;
 
 namespace IxriNo.GameServerHub
@@ -82,10 +81,10 @@ namespace IxriNo.GameServerHub
 
         /// <summary>
         /// Initializes a new instance of the <see cref="GameServerHubClient"/> class for
-        /// the default service host address.
+        /// the default service host address, or the one IXRINO_GAMESERVERHUB_URI names.
         /// </summary>
         public GameServerHubClient()
-            : this(new Uri("https://gameservers.example"))
+            : this(new Uri(Environment.GetEnvironmentVariable("IXRINO_GAMESERVERHUB_URI") ?? "https://gameservers.example"))
         {
         }
 
@@ -155,7 +154,7 @@ namespace IxriNo.GameServerHub
 
         /// <inheritdoc />
         public async Task<IGameServerStatus> GetServerStatusAsync(Guid   serverId,
-                                                                  GameServerStatusLevel statusLevel = GameServerStatusLevel.Player)
+                                                                  GameServerStatusLevel statusLevel = GameServerStatusLevel.Complete)
         {
             // None is rejected here because a status request must ask for some detail. In the
             // subscription method, None means "unsubscribe".

@@ -45,7 +45,7 @@ namespace IxriNo.GameServerHub
         /// <paramref name="statusLevel"/> is <see cref="GameServerStatusLevel.None"/>, which is not a valid value.
         /// </exception>
         Task<IGameServerStatus> GetServerStatusAsync(Guid serverId,
-                                                     GameServerStatusLevel statusLevel = GameServerStatusLevel.Player);
+                                                     GameServerStatusLevel statusLevel = GameServerStatusLevel.Complete);
 
         /// <summary>
         /// Subscribes to push notifications for server full-status-refresh events such as server discovery,

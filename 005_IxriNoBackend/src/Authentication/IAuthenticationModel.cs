@@ -11,7 +11,17 @@ namespace IxriNo.Backend.Authentication
         AttemptingAuthentication,
         AuthenticatedSuccessfully,
         AuthenticationFailed,
-        Deauthenticated
+        Deauthenticated,
+
+        // Names the callers in 001, 006 and 007 read, each the same state as above.
+        StartingLogon = AttemptingAuthentication,
+        Authenticated = AuthenticatedSuccessfully,
+        LoggedIn = AuthenticatedSuccessfully,
+        LoginSucceeded = AuthenticatedSuccessfully,
+        AuthenticationRefreshSucceeded = AuthenticatedSuccessfully,
+        Connected = AuthenticatedSuccessfully,
+        LoggedOut = Deauthenticated,
+        Disconnected = Deauthenticated
     }
 
     public interface IAuthenticationModel

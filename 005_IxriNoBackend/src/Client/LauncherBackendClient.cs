@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using IxriNo.Backend.Abstractions;
-using IxriNo.Backend.DataContracts.GetApplications;
+using static IxriNo.Backend.DataContracts.GetApplications;
 using IxriNo.Backend.Models;
 using IxriNo.Utilities.Interfaces.Web;
 using IxriNo.Utilities.Serialization;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using IxriNo.Backend.DataContracts.GetPackageDetails;
+using static IxriNo.Backend.DataContracts.GetPackageDetails;
 using IxriNo.Backend.Models;
 using IxriNo.Backend.Packages;
 using IxriNo.Utilities.Interfaces.Web;
@@ -38,8 +38,8 @@ namespace IxriNo.Backend.Client
             }
 
             // An absolute URL replaces the service address when combined with it, so this request
-            // ignores the configured backend URI.
-            return GetXmlAsync($"https://api.ixrino.com/packages/get-manifest.v1.php?app={applicationId}&version={applicationVersion}", cancellationToken);
+            // ignores the configured backend URI; IXRINO_API_URI may name another API host.
+            return GetXmlAsync(new Uri(new Uri(Environment.GetEnvironmentVariable("IXRINO_API_URI") ?? "https://api.ixrino.com/"), $"packages/get-manifest.v1.php?app={applicationId}&version={applicationVersion}"), cancellationToken);
         }
 
         public async Task<IReadOnlyDictionary<Package, PackageDetails>> GetPackageDetailsAsync(IReadOnlyCollection<Package> packages, CancellationToken cancellationToken = default(CancellationToken)) {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using IxriNo.Backend.Packages;
 using IxriNo.Utilities.Abstractions;
 
 namespace IxriNo.Backend.PackageCache

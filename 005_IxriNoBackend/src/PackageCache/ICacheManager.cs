@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using IxriNo.Backend.Packages;
 
 namespace IxriNo.Backend.PackageCache
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using IxriNo.Backend.Client;
-using IxriNo.Backend.DataContracts.GetPackageDetails;
+using static IxriNo.Backend.DataContracts.GetPackageDetails;
 using IxriNo.Utilities;
 using IxriNo.Utilities.Diagnostics;
 
