@@ -37,7 +37,7 @@ namespace IxriNo.Toolbox.ArmorINI
             Armour = armour;
             // Subscribes to a model-wide event; Dispose must run to detach, or the model keeps
             // this view model alive.
-            Armour.model.ArmourUpdatedEvent += ArmourModel_ArmourUpdatedEvent;
+            Armour.Model.ArmourUpdated += ArmourModel_ArmourUpdatedEvent;
 
             SpecialDamageImmunities = new ObservableCollection<SpecialDamageViewModel>();
             WarheadScales = new ObservableCollection<ArmourWarheadScaleViewModel>();
@@ -62,10 +62,10 @@ namespace IxriNo.Toolbox.ArmorINI
         void UpdateImmunities()
         {
             // Add new ones
-            IEnumerable<SpecialDamage.SpecialDamageType> newDamageTypes = Armour.SpecialDamageImmunites.Except(SpecialDamageImmunities.Select(sd => sd.Type));
-            foreach (SpecialDamage.SpecialDamageType type in newDamageTypes)
+            IEnumerable<SpecialDamageType> newDamageTypes = Armour.SpecialDamageImmunites.Except(SpecialDamageImmunities.Select(sd => sd.Type));
+            foreach (SpecialDamageType type in newDamageTypes)
             {
-                SpecialDamageImmunities.Add(new SpecialDamageViewModel(Armour.model.GetSpecialDamageType(type)));
+                SpecialDamageImmunities.Add(new SpecialDamageViewModel(Armour.Model.GetSpecialDamageType(type)));
             }
 
             // Remove any that are missing
@@ -105,7 +105,7 @@ namespace IxriNo.Toolbox.ArmorINI
         {
             if (disposeManaged)
             {
-                Armour.model.ArmourUpdatedEvent -= ArmourModel_ArmourUpdatedEvent;
+                Armour.Model.ArmourUpdated -= ArmourModel_ArmourUpdatedEvent;
             }
         }
     }

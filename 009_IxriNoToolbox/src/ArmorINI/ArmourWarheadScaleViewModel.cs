@@ -35,7 +35,7 @@ namespace IxriNo.Toolbox.ArmorINI
         public ArmourWarheadScaleViewModel(ArmourWarheadScale armourWarheadScale)
         {
             ArmourWarheadScale = armourWarheadScale;
-            ArmourWarheadScale.model.ArmourWarheadScaleUpdatedEvent += ArmourModel_ArmourWarheadScaleUpdatedEvent;
+            ArmourWarheadScale.Model.ArmourWarheadScaleUpdated += ArmourModel_ArmourWarheadScaleUpdatedEvent;
         }
 
         private void ArmourModel_ArmourWarheadScaleUpdatedEvent(object sender, ArmourModel.ArmourWarheadScaleUpdatedEventArgs e)
@@ -58,7 +58,7 @@ namespace IxriNo.Toolbox.ArmorINI
         {
             if (disposeManaged)
             {
-                ArmourWarheadScale.model.ArmourWarheadScaleUpdatedEvent -= ArmourModel_ArmourWarheadScaleUpdatedEvent;
+                ArmourWarheadScale.Model.ArmourWarheadScaleUpdated -= ArmourModel_ArmourWarheadScaleUpdatedEvent;
             }
         }
     }

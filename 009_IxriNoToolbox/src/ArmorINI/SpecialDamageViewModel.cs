@@ -11,7 +11,7 @@ namespace IxriNo.Toolbox.ArmorINI
     {
         private readonly SpecialDamage specialDamage;
 
-        public SpecialDamage.SpecialDamageType Type { get { return specialDamage.Type; } }
+        public SpecialDamageType Type { get { return specialDamage.Type; } }
 
         public string Name { get { return specialDamage.Type.ToString(); } }
 
@@ -37,7 +37,7 @@ namespace IxriNo.Toolbox.ArmorINI
         {
             this.specialDamage = specialDamage;
             // The model event is shared by all entries and must be detached through Dispose.
-            this.specialDamage.model.SpecialDamageUpdatedEvent += ArmourModel_SpecialDamageUpdatedEvent;
+            this.specialDamage.Model.SpecialDamageUpdated += ArmourModel_SpecialDamageUpdatedEvent;
         }
 
         private void ArmourModel_SpecialDamageUpdatedEvent(object sender, ArmourModel.SpecialDamageUpdatedEventArgs e)
@@ -58,7 +58,7 @@ namespace IxriNo.Toolbox.ArmorINI
         {
             if (disposeManaged)
             {
-                specialDamage.model.SpecialDamageUpdatedEvent -= ArmourModel_SpecialDamageUpdatedEvent;
+                specialDamage.Model.SpecialDamageUpdated -= ArmourModel_SpecialDamageUpdatedEvent;
             }
         }
     }

@@ -22,13 +22,13 @@ namespace IxriNo.Toolbox.ArmorINI
             set { warhead.Name = value; }
         }
 
-        public SpecialDamage.SpecialDamageType SpecialDamageType
+        public SpecialDamageType SpecialDamageType
         {
             // A warhead with no special damage shows the enum's default value.
-            get { return warhead.SpecialDamage?.Type ?? default(SpecialDamage.SpecialDamageType); }
+            get { return warhead.SpecialDamage?.Type ?? default(SpecialDamageType); }
             // Yields null when the model has no entry of the chosen type, which clears the
             // warhead's special damage.
-            set { warhead.SpecialDamage = warhead.model.SpecialDamageTypes.FirstOrDefault(dt => dt.Type == value); }
+            set { warhead.SpecialDamage = warhead.Model.SpecialDamageTypes.FirstOrDefault(dt => dt.Type == value); }
         }
 
         public double SpecialDamageChance
@@ -48,7 +48,7 @@ namespace IxriNo.Toolbox.ArmorINI
         public WarheadViewModel(Warhead warhead)
         {
             this.warhead = warhead;
-            this.warhead.model.WarheadUpdatedEvent += ArmourModel_WarheadUpdatedEvent;
+            this.warhead.Model.WarheadUpdated += ArmourModel_WarheadUpdatedEvent;
             ArmourScales = new ObservableCollection<ArmourWarheadScaleViewModel>();
             UpdateArmourScales();
         }
@@ -63,7 +63,7 @@ namespace IxriNo.Toolbox.ArmorINI
         {
             if (disposeManaged)
             {
-                warhead.model.WarheadUpdatedEvent -= ArmourModel_WarheadUpdatedEvent;
+                warhead.Model.WarheadUpdated -= ArmourModel_WarheadUpdatedEvent;
             }
         }
 
@@ -87,7 +87,7 @@ namespace IxriNo.Toolbox.ArmorINI
         {
             // Need to be clever and find the scales that belong to us
             // can't trust scale.Warhead.WarheadScales will contain us
-            var allArmourScales = warhead.model.ArmourTypes.Select(armour => armour.WarheadScales.FirstOrDefault(ws => ws.Warhead == warhead)).Where(at => at != null);
+            var allArmourScales = warhead.Model.ArmourTypes.Select(armour => armour.WarheadScales.FirstOrDefault(ws => ws.Warhead == warhead)).Where(at => at != null);
 
             // Add new ones
             IEnumerable<ArmourWarheadScale> newScales = allArmourScales.Except(ArmourScales.Select(ws => ws.ArmourWarheadScale));
