@@ -281,7 +281,7 @@ namespace IxriNo.Tests.TALROVEX
         /// data padded to 8 bytes, the index (a count, then CRC, offset and size) and the name
         /// table (a count, then a length byte and a NUL-terminated name).
         /// </summary>
-        private static byte[] Mix(params (string Name, string Content)[] files)
+        internal static byte[] Mix(params (string Name, string Content)[] files)
         {
             var data = new List<byte>(Encoding.ASCII.GetBytes("MIX1").Concat(new byte[12]));
             var index = new List<byte>(BitConverter.GetBytes(files.Length));
