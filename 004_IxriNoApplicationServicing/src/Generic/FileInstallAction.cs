@@ -193,7 +193,9 @@ namespace IxriNo.ApplicationServicing.Generic
             if (package.PackageType.Equals(GenericPackageTypes.LooseFile, StringComparison.InvariantCultureIgnoreCase))
             {
                 // The true argument overwrites an existing file at the destination, which is what
-                // lets an update replace a file that is already installed.
+                // lets an update replace a file that is already installed. A fresh install folder
+                // lacks the file's folders, which extraction creates itself.
+                Directory.CreateDirectory(Path.GetDirectoryName(mDestinationFilePath!)!);
                 await mFileIo.CopyFileAsync(packagePath, mDestinationFilePath!, true, null, cancellationToken)
                     .ConfigureAwait(false);
             }

@@ -62,7 +62,7 @@ namespace IxriNo.Tests.ApplicationServicing
                 mFixture.Write("packages/games/tlx/2.1.0.0/always.dat.patch.zip.package", Zip("Data/always.dat.patch", File.ReadAllBytes(work.File("patch.dat"))));
                 mFixture.Write("manifests/tlx/2.1.0.0.xml", $"""
                     <Manifest>
-                      <File name="game.exe" checksum="{Md5(game)}"><Package name="game.exe" toState="{Md5(game)}" /></File>
+                      <File name="Bin/game.exe" checksum="{Md5(game)}"><Package name="game.exe" toState="{Md5(game)}" /></File>
                       <File name="Docs/readme.txt" checksum="{Md5(readme)}"><Package name="docs.zip" type="CompressedFile" toState="{Md5(readme)}" /></File>
                       <File name="Data/always.dat" checksum="{newState}">
                         <Package name="always.dat.patch.zip" type="CompressedFile.MixPatch" fromState="{oldState}" toState="{newState}" />
@@ -77,7 +77,7 @@ namespace IxriNo.Tests.ApplicationServicing
 
                 Assert.Equal(InstallerState.Completed, installer.State);
                 Assert.All(installer.Actions, a => Assert.Equal(InstallerActionState.Completed, a.State));
-                Assert.Equal(game, File.ReadAllBytes(install.File("game.exe")));
+                Assert.Equal(game, File.ReadAllBytes(install.File("Bin/game.exe")));
                 Assert.Equal(readme, File.ReadAllBytes(install.File("Docs/readme.txt")));
                 Assert.Equal(newState, Md5(File.ReadAllBytes(install.File("Data/always.dat"))));
             }
