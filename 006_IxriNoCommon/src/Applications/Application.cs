@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using IxriNo.Utilities.Extensions;
 
@@ -114,6 +115,24 @@ namespace IxriNo.Common.Applications
             }
 
             return defaultValue;
+        }
+
+        /// <summary>
+        /// Converts using the invariant culture. A missing value or one that fails to convert
+        /// returns defaultValue.
+        /// </summary>
+        public T GetExtendedDataValue<T>(string name, T defaultValue)
+        {
+            string value = GetExtendedDataValue(name, null);
+
+            try
+            {
+                return value is null ? defaultValue : (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
+            {
+                return defaultValue;
+            }
         }
 
         public void ClearExtendedDataValues()

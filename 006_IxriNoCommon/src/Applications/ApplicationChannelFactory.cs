@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using Unity;
 using IxriNo.Backend;
-using IxriNo.GameServerHub.Client;
-using IxriNo.GameServerHub.Common.Config;
 using IxriNo.Utilities;
 using IxriNo.Utilities.Abstractions;
 using IxriNo.Utilities.Environment;

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using IxriNo.Backend.Authentication;
 using IxriNo.Backend.Client;
-using IxriNo.Backend.DataContracts.GetApplications;
+using static IxriNo.Backend.DataContracts.GetApplications;
 using IxriNo.Utilities.Diagnostics;
 
 namespace IxriNo.Common.Applications

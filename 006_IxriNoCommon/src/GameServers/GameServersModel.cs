@@ -318,7 +318,7 @@ namespace IxriNo.Common.GameServers
 
 		public void RequestPerPlayerInformation(Guid serverId, bool enabled)
 		{
-			var desiredLevel = enabled ? GameServerStatusLevel.Full : GameServerStatusLevel.Basic;
+			var desiredLevel = enabled ? GameServerStatusLevel.Complete : GameServerStatusLevel.Basic;
 
 			lock (mServersLock)
 			{
@@ -355,11 +355,11 @@ namespace IxriNo.Common.GameServers
 		{
 			var flags = GameServerFlags.None;
 			
-			if (serverDefinition.Flags.HasFlag(IxriNo.GameServerHub.GameServerFlags.ForceIxriNoLogin))
+			if (serverDefinition.Flags.HasFlag(IxriNo.GameServerHub.GameServerFlags.RequiresIxrinoLogin))
 			{
 				flags |= GameServerFlags.RequiresIxriNoLogin;
 			}
-			if (serverDefinition.Flags.HasFlag(IxriNo.GameServerHub.GameServerFlags.DisableCustomNickname))
+			if (serverDefinition.Flags.HasFlag(IxriNo.GameServerHub.GameServerFlags.DisableCustomNicknames))
 			{
 				flags |= GameServerFlags.DisableCustomNickname;
 			}

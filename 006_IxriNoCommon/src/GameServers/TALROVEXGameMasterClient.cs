@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -55,6 +56,10 @@ namespace IxriNo.Common.GameServers
 
 		private const string cGameMasterHost = "master-gsa.renlist.n00b.hk";
 		private const short cGameMasterPort = 28900;
+		/// <summary>
+		/// The master server as host:port, the one IXRINO_GSA_MASTER names if it is set.
+		/// </summary>
+		private static string msGameMaster => Environment.GetEnvironmentVariable("IXRINO_GSA_MASTER") ?? $"{cGameMasterHost}:{cGameMasterPort}";
 		private const string cServerListQuery = "\\gamename\\ccrenegade\\enctype\\0\\final";
 		/// <summary>
 		/// Holds the same text as cServerListQuery, already encoded for the write.
@@ -165,7 +170,8 @@ namespace IxriNo.Common.GameServers
 				}
 
 				client = new TcpClient();
-				await client.ConnectAsync(cGameMasterHost, cGameMasterPort).ConfigureAwait(false);
+				var gameMaster = msGameMaster.Split(':');
+				await client.ConnectAsync(gameMaster[0], int.Parse(gameMaster[1], CultureInfo.InvariantCulture)).ConfigureAwait(false);
 
 				// Only one read of up to 32 bytes is checked, so the greeting must arrive within
 				// it.

@@ -113,8 +113,8 @@ namespace IxriNo.Common.GameServers
 				Flags &= ~GameServerFlags.RequiresPassword;
 			}
 			
-			// Player details are only considered complete at Full level or above.
-			HasPerPlayerInformation = (statusLevel >= GameServerStatusLevel.Full);
+			// Player details are only considered complete at Complete level.
+			HasPerPlayerInformation = (statusLevel >= GameServerStatusLevel.Complete);
 			UpdateTeams(status.Teams);
 			UpdatePlayers(status.Players);
 			NotifyServerStatusUpdated();

@@ -51,6 +51,7 @@ namespace IxriNo.Common.IRC
       this.RegisterCommandHandler("PART", this.HandlePart);
       this.RegisterCommandHandler("QUIT", this.HandleQuit);
       this.RegisterCommandHandler("PRIVMSG", this.HandlePrivMsg);
+      this.RegisterCommandHandler("NICK", this.HandleNick);
       this.RegisterCommandHandler("MODE", this.HandleMode);
       this.RegisterCommandHandler("001", this.HandleWelcome);
       this.RegisterCommandHandler("353", this.HandleNames);
@@ -103,6 +104,18 @@ namespace IxriNo.Common.IRC
     public void Disconnect()
     {
       this.Disconnect(null);
+    }
+
+    public bool SetNickname(string nickname)
+    {
+      if (!this.IsConnected)
+      {
+        return false;
+      }
+
+      this.SendCommand("NICK", nickname);
+
+      return true;
     }
 
     public virtual void JoinChannel(string name)
@@ -438,6 +451,16 @@ namespace IxriNo.Common.IRC
             channel.RemoveUser(user);
           }
         }
+      }
+    }
+
+    private void HandleNick(string prefix, string arguments)
+    {
+      User user = this.FindUser(ParsePrefix(prefix).Item1);
+
+      if (user != null)
+      {
+        user.Nickname = arguments.TrimStart(':');
       }
     }
 

@@ -10,7 +10,12 @@ namespace IxriNo.Common.IRC
       ConnectionSucceeded,
       NicknameRegistered,
       ConnectionFailed,
-      Disconnected
+      Disconnected,
+
+      // The names the launcher reads for these states
+      Connected = ConnectionSucceeded,
+      Registered = NicknameRegistered,
+      ConnectionLost = Disconnected
     }
 
     public ConnectionStateChangedEventArgs.StateChangeType StateChange { get; set; }

@@ -4,7 +4,7 @@ namespace IxriNo.Common.IRC
   {
     #region Public Properties
 
-    public string Nickname { get; protected set; }
+    public string Nickname { get; internal set; }
 
     public string Username { get; protected set; }
 

@@ -1,5 +1,5 @@
 using IxriNo.Backend.Client;
-using IxriNo.Backend.DataContracts.ixrino.GetNews;
+using static IxriNo.Backend.DataContracts.ixrino.GetNews;
 using System;
 using System.Collections.Generic;
 using System.Net;

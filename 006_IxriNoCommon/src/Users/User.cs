@@ -1,5 +1,5 @@
 using System;
-using IxriNo.Backend.DataContracts.ixrino.GetUserDetails;
+using static IxriNo.Backend.DataContracts.ixrino.GetUserDetails;
 
 namespace IxriNo.Common.Users
 {
