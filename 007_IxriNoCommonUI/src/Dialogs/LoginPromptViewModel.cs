@@ -84,6 +84,15 @@ namespace IxriNo.CommonUI.Dialogs
         return;
       }
 
+      // The model raises its events on whichever thread finishes the logon; the window and the
+      // command are only touched on the UI thread.
+      var dispatcher = Application.Current?.Dispatcher;
+      if (dispatcher != null && !dispatcher.CheckAccess())
+      {
+        dispatcher.BeginInvoke((Action)(() => AuthenticationStateChangedEvent(sender, e)));
+        return;
+      }
+
       LoginMessage = eventArgs.Message;
 
       // Closes with a true result once the model reports a successful sign-in.
