@@ -35,7 +35,7 @@ namespace IxriNo.Common.IRC
         public void SendMessage(string message)
         {
             // The channel name is stored without its leading '#', which is added here.
-            mClient.SendCommand("PRIVMSG", "#" + Name + " " + message);
+            mClient.SendCommand("PRIVMSG", "#" + Name + " :" + message);
         }
 
         internal IChannelUser FindChannelUser(string nickname)

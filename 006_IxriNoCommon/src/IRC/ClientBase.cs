@@ -208,6 +208,7 @@ namespace IxriNo.Common.IRC
           this.NotifyConnectionStateChanged(ConnectionStateChangedEventArgs.StateChangeType.Disconnected, reason);
         }
 
+        this.IsConnected = false;
         this.mChannels.Clear();
       }
     }
@@ -283,6 +284,12 @@ namespace IxriNo.Common.IRC
             {
               this.mNextCommand = this.mNextCommand.Substring(lineStart);
             }
+          }
+          else
+          {
+            // The server closed the connection.
+            this.Disconnect("Connection closed by the server.");
+            return;
           }
 
           this.mTcpClient.GetStream().BeginRead(this.mReadBuffer, 0, this.mReadBuffer.Length,
@@ -469,6 +476,12 @@ namespace IxriNo.Common.IRC
       var (nickname, username, _) = ParsePrefix(prefix);
 
       string message = arguments.Substring(arguments.IndexOf(' ') + 1).Trim();
+
+      // The text is the trailing parameter, marked by a colon.
+      if (message.StartsWith(":", StringComparison.Ordinal))
+      {
+        message = message.Substring(1);
+      }
 
       if (arguments.StartsWith("#", StringComparison.Ordinal))
       {

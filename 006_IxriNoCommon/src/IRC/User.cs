@@ -23,7 +23,7 @@ namespace IxriNo.Common.IRC
 
     public void SendMessage(string message)
     {
-      this.client.SendCommand("PRIVMSG", $"{Nickname} {message}");
+      this.client.SendCommand("PRIVMSG", $"{Nickname} :{message}");
     }
 
     #endregion Public Methods
