@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using System.ComponentModel;
+using Unity;
 
 namespace IxriNo.Launcher
 {

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Media;
 using IxriNo.Backend.Packages;
 using IxriNo.Utilities.Diagnostics;
-using IxriNo.Backend.Packages.Metadata;
 using IxriNo.Common.Applications;
 using IxriNo.UIToolkit;
 using IxriNo.UIToolkit.Media;

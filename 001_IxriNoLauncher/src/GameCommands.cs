@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using Application = System.Windows.Application;
 using System.Windows.Threading;
 using Unity;
 using IxriNo.Backend.Authentication;

@@ -114,7 +114,7 @@ namespace IxriNo.Launcher
                     nickname = mAuthenticationModel.User.Username;
                 }
 
-                this.CurrentGameInstance.GameProcess.StartInfo = gameServer.CreateJoinServerProcessStartInfo(nickname, password);
+                this.CurrentGameInstance.GameProcess.StartInfo = gameServer.CreateJoinServerProcessStartInfo(channel, nickname, password);
             }
             else
             {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
-using IxriNo.Launcher.Servicing.Legacy.GameVersionInstaller;
+using static IxriNo.Launcher.Servicing.Legacy.GameVersionInstaller;
 
 namespace IxriNo.Launcher
 {

@@ -88,7 +88,7 @@ namespace IxriNo.Launcher.Diagnostics
 			switch (severity)
 			{
 				case LogSeverity.Debug: return SentryLevel.Debug;
-				case LogSeverity.Info: return SentryLevel.Info;
+				case LogSeverity.Information: return SentryLevel.Info;
 				case LogSeverity.Warning: return SentryLevel.Warning;
 				case LogSeverity.Fatal: return SentryLevel.Fatal;
 				// Error and any unlisted severity map to Error.
@@ -101,9 +101,9 @@ namespace IxriNo.Launcher.Diagnostics
 			switch (severity)
 			{
 				case LogSeverity.Debug: return BreadcrumbLevel.Debug;
-				case LogSeverity.Info: return BreadcrumbLevel.Info;
+				case LogSeverity.Information: return BreadcrumbLevel.Info;
 				case LogSeverity.Warning: return BreadcrumbLevel.Warning;
-				case LogSeverity.Fatal: return BreadcrumbLevel.Critical;
+				case LogSeverity.Fatal: return BreadcrumbLevel.Fatal;
 				default: return BreadcrumbLevel.Error;
 			}
 		}

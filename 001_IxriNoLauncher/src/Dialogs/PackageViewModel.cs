@@ -50,7 +50,7 @@ namespace IxriNo.Launcher.Dialogs
 		/// <summary>
 		/// Queued, downloading and downloaded all count as the download phase.
 		/// </summary>
-		public bool IsDownloading => (mState == GameVersionInstaller.PackageWrapper.PackageState.PackageQueue) || (mState == GameVersionInstaller.PackageWrapper.PackageState.PackageDownloading) || (mState == GameVersionInstaller.PackageWrapper.PackageState.PackageDownloaded);
+		public bool IsDownloading => (mState == GameVersionInstaller.PackageWrapper.PackageState.PackagePending) || (mState == GameVersionInstaller.PackageWrapper.PackageState.PackageDownloading) || (mState == GameVersionInstaller.PackageWrapper.PackageState.PackageDownloaded);
 
 		public string ErrorMessage
 		{

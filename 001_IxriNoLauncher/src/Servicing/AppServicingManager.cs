@@ -49,15 +49,15 @@ namespace IxriNo.Launcher.Servicing
             {
                 case GameVersionInstaller.InstallType.Install:
                 case GameVersionInstaller.InstallType.Patch:
-                    installer = GameVersionInstaller.CreateInstaller(mContainer, channel, useNewFileChecksums: false);
+                    installer = GameVersionInstaller.CreateInstaller(mContainer, channel, bStart: false);
                     break;
 
                 case GameVersionInstaller.InstallType.Repair:
-                    installer = GameVersionInstaller.CreateRepairer(mContainer, channel, useNewFileChecksums: false);
+                    installer = GameVersionInstaller.CreateRepairer(mContainer, channel, bStart: false);
                     break;
 
                 case GameVersionInstaller.InstallType.Uninstall:
-                    installer = GameVersionInstaller.CreateUninstaller(mContainer, channel, useNewFileChecksums: false);
+                    installer = GameVersionInstaller.CreateUninstaller(mContainer, channel, bStart: false);
                     break;
 
                 default:

@@ -65,7 +65,7 @@ namespace IxriNo.Launcher.VoiceServer
 			{
 				// A decline without an installed client is stored as its own mode, separate from a
 				// plain NeverJoin.
-				var answer = ClientIsInstalled ? JoinVoiceServerMode.NeverJoin : JoinVoiceServerMode.NeverJoinNoClient;
+				var answer = ClientIsInstalled ? JoinVoiceServerMode.NeverJoin : JoinVoiceServerMode.AskIfInstalled;
 				// Saves only when the stored mode actually changes.
 				if(answer != mUserSettings.JoinVoiceServerMode)
 				{

@@ -27,6 +27,13 @@ namespace IxriNo.Common.GameServers
         /// <summary>
         ///     If enabled, the server has a password restriction.
         /// </summary>
-        RequiresPassword = 1 << 2
+        RequiresPassword = 1 << 2,
+
+        /// <summary>
+        ///     Read by the launcher (001); nothing sets these yet.
+        /// </summary>
+        IsPriorityGameServer = 1 << 3,
+        IsUnofficialGameServer = 1 << 4,
+        GameSpyAuthenticatedUseAccountName = 1 << 5
     }
 }

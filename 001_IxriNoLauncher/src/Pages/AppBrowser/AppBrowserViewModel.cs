@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using Unity;
+using Unity.Resolution;
 using IxriNo.Common.Applications;
 using IxriNo.Common.News;
 using IxriNo.CommonUI.News;

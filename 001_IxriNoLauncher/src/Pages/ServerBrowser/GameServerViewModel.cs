@@ -12,7 +12,7 @@ using Unity;
 using Unity.Resolution;
 using IxriNo.Common.Applications;
 using IxriNo.Common.GameServers;
-using IxriNo.Launcher.GameCommands;
+using static IxriNo.Launcher.GameCommands;
 using IxriNo.UIToolkit;
 using IxriNo.UIToolkit.Mvvm;
 using IxriNo.Utilities.Diagnostics;
@@ -27,8 +27,8 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 	{
 		public IGameServer Model { get; }
 		public ApplicationViewModel Application { get; }
-		public string GameName => Model.ApplicationChannel.Application.Name;
-		public string ChannelName => Model.ApplicationChannel.Name;
+		public string GameName => Model.DefaultChannel.Application.Name;
+		public string ChannelName => Model.DefaultChannel.Name;
 		public string Name => Model.Name;
 		public string Region => Model.Region;
 		public string Map => Model.Map;
@@ -39,7 +39,7 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 		/// Ecw servers never report a password requirement here, since their own login covers it.
 		/// </summary>
 		public bool RequiresPassword => Model.RequiresPassword && !(Model is IEcwGameServer); // Ecw has its own Login
-		public bool RequiresLogin => Model.Flags.HasFlag(GameServerFlags.RequiresLogin);
+		public bool RequiresLogin => Model.Flags.HasFlag(GameServerFlags.RequiresIxriNoLogin);
 		/// <summary>
 		/// Ping of zero or below counts as timed out, for both this text and the icon.
 		/// </summary>
@@ -70,7 +70,7 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 		public string SortKey { get; }
 
 		public ActionViewModel JoinServerAction { get; private set; }
-		public bool IsServicingInProgress => Model.ApplicationChannel.IsInstalling;
+		public bool IsServicingInProgress => Model.DefaultChannel.IsInstalling;
 
 		readonly ObservableCollection<GameServerTeamViewModel> mTeams = new ObservableCollection<GameServerTeamViewModel>();
 		readonly Dispatcher mDispatcher;
@@ -82,12 +82,12 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 
 			// Each server gets its own ApplicationViewModel resolved for its game, so filters
 			// compare them with Equals.
-			Application = App.RootContainer.Resolve<ApplicationViewModel>(new DependencyOverride<IApplication>(Model.ApplicationChannel.Application));
+			Application = App.RootContainer.Resolve<ApplicationViewModel>(new DependencyOverride<IApplication>(Model.DefaultChannel.Application));
 			SortKey = GenerateSortKey(Model);
 
 			Teams = new ReadOnlyObservableCollection<GameServerTeamViewModel>(mTeams);
 
-			Model.ApplicationChannel.StateChanged += ApplicationChannel_StateChanged;
+			Model.DefaultChannel.StateChanged += ApplicationChannel_StateChanged;
 			Model.StatusUpdated += GameServer_StatusUpdated;
 			Model.PingUpdated += GameServer_PingUpdated;
 
@@ -101,7 +101,7 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 
 			Model.PingUpdated -= GameServer_PingUpdated;
 			Model.StatusUpdated -= GameServer_StatusUpdated;
-			Model.ApplicationChannel.StateChanged -= ApplicationChannel_StateChanged;
+			Model.DefaultChannel.StateChanged -= ApplicationChannel_StateChanged;
 		}
 
 		/// <summary>
@@ -144,16 +144,16 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 		{
 			// No action is offered while installing; the button is rebuilt on every channel state
 			// change.
-			if (Model.ApplicationChannel.IsInstalling)
+			if (Model.DefaultChannel.IsInstalling)
 			{
 				JoinServerAction = null;
 			}
-			else if (!Model.ApplicationChannel.IsInstalled && Model.ApplicationChannel.IsServicable)
+			else if (!Model.DefaultChannel.IsInstalled && Model.DefaultChannel.IsServicable)
 			{
 				JoinServerAction = new ActionViewModel(Localisation.BUTTON_INSTALLGAME,
-					new GameCommands.InstallGameCommand(Model.ApplicationChannel), null, Localisation.BUTTON_INSTALLAPP_TOOLTIP);
+					new GameCommands.InstallGameCommand(Model.DefaultChannel), null, Localisation.BUTTON_INSTALLAPP_TOOLTIP);
 			}
-			else if (!Model.ApplicationChannel.IsInstalled)
+			else if (!Model.DefaultChannel.IsInstalled)
 			{
 				// In case where the application isn't servicable or installed we show a message that it can only be
 				// imported into the launcher.
@@ -165,7 +165,7 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 			{
 				JoinServerAction = new ActionViewModel(Localisation.BUTTON_JOIN_SERVER,
 					(ICommand)App.RootContainer.Resolve<JoinServerCommand>(
-						new DependencyOverride<IApplicationChannel>(Model.ApplicationChannel),
+						new DependencyOverride<IApplicationChannel>(Model.DefaultChannel),
 						new DependencyOverride<IGameServer>(Model)
 					), null, Localisation.BUTTON_JOIN_SERVER_TOOLTIP);
 			}

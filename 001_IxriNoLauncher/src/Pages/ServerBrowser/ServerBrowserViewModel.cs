@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
+using Application = System.Windows.Application;
 using System.Windows.Data;
 using System.Windows.Threading;
 using Unity;

@@ -15,5 +15,13 @@ namespace IxriNo.Launcher.Servicing.Legacy
         public List<string> RequiredFiles { get; }
 
         public Version PatchesFrom { get; }
+
+        public GameInstallerPackage(string name, IApplication application, Version version, List<string> requiredFiles, Version patchesFrom)
+            : base(name + @".zip", application.Category, application.Id, version)
+        {
+            Application = application;
+            RequiredFiles = requiredFiles;
+            PatchesFrom = patchesFrom;
+        }
     }
 }

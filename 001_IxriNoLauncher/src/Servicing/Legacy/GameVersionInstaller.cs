@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reactive;
 using System.Threading.Tasks;
 using Unity;
+using Unity.Resolution;
 using IxriNo.Backend.Packages;
 using IxriNo.Utilities;
 using IxriNo.Utilities.Abstractions;
