@@ -17,6 +17,10 @@ namespace IxriNo.Launcher.Lobby
 		const string cLobbyServer = "irc.lobbychat.example";
 		const string cLobbyChannel = "ixrino";
 		const ushort cLobbyPort = 6667;
+		/// <summary>
+		/// The lobby's IRC server as host:port, the one IXRINO_IRC_SERVER names if it is set.
+		/// </summary>
+		static string msLobbyServer => Environment.GetEnvironmentVariable("IXRINO_IRC_SERVER") ?? $"{cLobbyServer}:{cLobbyPort}";
 
 		readonly object mLock = new object();
 		readonly IAuthenticationModel mAuthenticationModel;
@@ -108,7 +112,8 @@ namespace IxriNo.Launcher.Lobby
 				string nickname = $"|L|{mAuthenticationModel.User.DisplayName}";
 				string username = mAuthenticationModel.User.Username;
 
-				mClient.Connect(cLobbyServer, cLobbyPort, nickname, username);
+				var lobbyServer = msLobbyServer.Split(':');
+				mClient.Connect(lobbyServer[0], ushort.Parse(lobbyServer[1], System.Globalization.CultureInfo.InvariantCulture), nickname, username);
 			}
 		}
 
