@@ -84,10 +84,11 @@ namespace IxriNo.Launcher.Configuration
         /// </summary>
         public JoinVoiceServerMode JoinVoiceServerMode
         {
-            get { return GetSetting<JoinVoiceServerMode>(cJoinVoiceServerModeSettingPath, JoinVoiceServerMode.AlwaysAsk); }
+            // Kept as its number: the settings file writes no enum values.
+            get { return (JoinVoiceServerMode)GetSetting<int>(cJoinVoiceServerModeSettingPath, (int)JoinVoiceServerMode.AlwaysAsk); }
             // Storing AlwaysAsk removes the entry, since AlwaysAsk is what the getter returns when
             // the entry is absent.
-            set { SetSettingOrDeleteIfDefault(cJoinVoiceServerModeSettingPath, value, JoinVoiceServerMode.AlwaysAsk); }
+            set { SetSettingOrDeleteIfDefault(cJoinVoiceServerModeSettingPath, (int)value, (int)JoinVoiceServerMode.AlwaysAsk); }
         }
 
         /// <summary>

@@ -8,13 +8,16 @@ using IxriNo.Backend.Authentication;
 using IxriNo.Backend.Connectivity;
 using IxriNo.Backend.Packages;
 using IxriNo.GameServerHub;
+using IxriNo.Stubs.Registry;
+using IxriNo.Tests.Launcher;
+using Unity;
 using Xunit;
 
 namespace IxriNo.Tests.Backend
 {
     /// <summary>
-    /// The jobs of 005 and 008 against the stand-in. Logging on through the launcher's UserSettings
-    /// comes with the launcher; here the refresh token is kept in memory.
+    /// The jobs of 005 and 008 against the stand-in. The launcher keeps the refresh token in its
+    /// UserSettings (usersettings.json), which it registers as the token persistence.
     /// </summary>
     [Collection("Backend stand-in")]
     public class BackendTests
@@ -29,25 +32,35 @@ namespace IxriNo.Tests.Backend
         [Fact]
         public async Task PasswordLogonIsKeptByItsRefreshTokenUntilLogout()
         {
-            var persistence = new MemoryTokenPersistence();
-            var model = mFixture.NewAuthenticationModel(persistence);
-            var changes = new List<AuthenticationStateChange>();
-            model.AuthenticationStateChangedEvent += (sender, e) => changes.Add(((AuthenticationStateChangedEventArgs)e).StateChange);
+            try
+            {
+                var model = mFixture.NewAuthenticationModel(LauncherTokenPersistence());
+                var changes = new List<AuthenticationStateChange>();
+                model.AuthenticationStateChangedEvent += (sender, e) => changes.Add(((AuthenticationStateChangedEventArgs)e).StateChange);
 
-            Assert.True(await model.TryLogonAsync("Alice", "secret"));
-            Assert.Equal(AuthenticationStateChange.AttemptingAuthentication, changes.First());
-            Assert.Equal(AuthenticationStateChange.AuthenticatedSuccessfully, changes.Last());
-            Assert.Equal(UserLevels.cStaff, model.GetUserLevelForStudio("studio-a"));
-            Assert.NotNull(persistence.RefreshToken);
+                Assert.True(await model.TryLogonAsync("Alice", "secret"));
+                Assert.Equal(AuthenticationStateChange.AttemptingAuthentication, changes.First());
+                Assert.Equal(AuthenticationStateChange.AuthenticatedSuccessfully, changes.Last());
+                Assert.Equal(UserLevels.cStaff, model.GetUserLevelForStudio("studio-a"));
 
-            // A new model, as at the next start, logs on from the kept token.
-            var restored = mFixture.NewAuthenticationModel(persistence);
-            Assert.NotNull(await restored.GetTokenAsync());
-            Assert.Equal("alice", restored.User.Username);
+                // A new model and settings, as at the next start, log on from the kept token.
+                var restored = mFixture.NewAuthenticationModel(LauncherTokenPersistence());
+                Assert.NotNull(await restored.GetTokenAsync());
+                Assert.Equal("alice", restored.User.Username);
 
-            restored.Logout();
-            Assert.Null(restored.User);
-            Assert.Null(persistence.RefreshToken);
+                restored.Logout();
+                Assert.Null(restored.User);
+                Assert.Null(LauncherTokenPersistence().RefreshToken);
+            }
+            finally
+            {
+                LauncherContainer.RemoveProfileFiles();
+            }
+        }
+
+        private ITokenPersistence LauncherTokenPersistence()
+        {
+            return LauncherContainer.Create(new InMemoryRegistry(), mFixture.Diagnostics).Resolve<ITokenPersistence>();
         }
 
         [Fact]
