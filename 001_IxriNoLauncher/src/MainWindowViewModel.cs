@@ -123,9 +123,9 @@ namespace IxriNo.Launcher
                 return;
             }
 
-            // IsLoginInProgress stays true after a successful sign-in and is cleared by any other
-            // state change.
-            if (authStateArgs.StateChange == AuthenticationStateChange.LoginSucceeded)
+            // IsLoginInProgress is true while a sign-in is being attempted, as in the login
+            // prompt, and is cleared by any other state change.
+            if (authStateArgs.StateChange == AuthenticationStateChange.StartingLogon)
             {
                 this.IsLoginInProgress = true;
             }
@@ -140,6 +140,7 @@ namespace IxriNo.Launcher
         private void RefreshLoginState()
         {
             this.NotifyPropertyChanged(nameof(this.IsUserLoggedIn));
+            this.NotifyPropertyChanged(nameof(this.UserDisplayName));
 
             if (this.IsUserLoggedIn == true)
             {

@@ -45,10 +45,11 @@ namespace IxriNo.Launcher.Dialogs
 			// Assigned to the field to skip the setter, because SaveCommand does not exist yet and
 			// the setter calls it.
 			mNickname = mUserSettings.Nickname;
-			DataContext = this;
 
 			SaveCommand = new DelegateCommand(ExecuteSave, CanExecuteSave);
 			CancelCommand = new DelegateCommand(ExecuteCancel);
+			// Set once the commands exist: the bindings read them when the data context is set.
+			DataContext = this;
 		}
 
 		bool CanExecuteSave(object sender)

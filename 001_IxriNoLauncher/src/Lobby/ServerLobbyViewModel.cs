@@ -96,6 +96,7 @@ namespace IxriNo.Launcher.Lobby
 					Users.Clear();
 				}
 
+				NotifyPropertyChanged(nameof(LocalUser));
 				NotifyPropertyChanged(nameof(IsConnected));
 				SendMessageCommand.NotifyCanExecuteChanged();
 			}));

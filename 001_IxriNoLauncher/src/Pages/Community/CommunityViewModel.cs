@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 using IxriNo.UIToolkit;
 using IxriNo.Utilities.Diagnostics;
@@ -19,6 +20,8 @@ namespace IxriNo.Launcher.Pages.Community
 
 		public DelegateCommand OpenHyperlinkCommand { get; }
 
+		public IReadOnlyList<NewsArticle> NewsArticles => mCommunityNews.NewsArticles;
+
 		public CommunityViewModel(IDiagnostics diagnostics)
 		{
 			mDiagnostics = diagnostics ?? throw new ArgumentNullException(nameof(diagnostics));
@@ -27,6 +30,8 @@ namespace IxriNo.Launcher.Pages.Community
 			// The string override supplies the news source key, so this view model gets its own
 			// NewsModel instance.
 			mCommunityNews = App.RootContainer.Resolve<NewsModel>(new DependencyOverride<string>("launcher-home"));
+			// The model replaces its list on each refresh, so the page re-reads it then.
+			mCommunityNews.NewsArticlesUpdated += (sender, e) => NotifyPropertyChanged(nameof(NewsArticles));
 		}
 
 		public void Dispose()

@@ -138,6 +138,7 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 		{
 			NotifyPropertyChanged(nameof(IsServicingInProgress));
 			UpdateJoinServerAction();
+			NotifyPropertyChanged(nameof(JoinServerAction));
 		}
 
 		void UpdateJoinServerAction()
