@@ -195,6 +195,8 @@ namespace IxriNo.Common.IRC
     {
       lock (this.mLock)
       {
+        this.IsConnected = false;
+
         if (this.mTcpClient != null)
         {
           if (this.mTcpClient.Connected)
@@ -208,7 +210,6 @@ namespace IxriNo.Common.IRC
           this.NotifyConnectionStateChanged(ConnectionStateChangedEventArgs.StateChangeType.Disconnected, reason);
         }
 
-        this.IsConnected = false;
         this.mChannels.Clear();
       }
     }

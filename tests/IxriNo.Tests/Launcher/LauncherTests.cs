@@ -341,7 +341,14 @@ namespace IxriNo.Tests.Launcher
                 }
             };
             installer.StartInstallation();
-            return await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            var state = await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+            // The installer evaluates the channel's state again just after it reports the end.
+            while (installer.ApplicationChannel.IsInstalling)
+            {
+                await Task.Delay(10);
+            }
+            return state;
         }
 
         /// <summary>
