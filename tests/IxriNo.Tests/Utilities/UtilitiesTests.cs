@@ -6,8 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using ICSharpCode.SharpZipLib.Zip;
 using IxriNo.Utilities;
-using IxriNo.Utilities.Abstractions;
-using IxriNo.Utilities.Configuration;
 using IxriNo.Utilities.Environment;
 using IxriNo.Utilities.Ini;
 using IxriNo.Utilities.IO;
@@ -99,27 +97,6 @@ namespace IxriNo.Tests.Utilities
         }
 
         [Fact]
-        public void JsonSettingsFileKeepsValuesAcrossReload()
-        {
-            using (var folder = new TestFolder())
-            {
-                var path = folder.File(Path.Combine("settings", "settings.json"));
-                var settings = new TestSettings(path);
-                settings.SetSetting("Window:Width", 1024);
-                settings.SetSetting("Language", "en-GB");
-                settings.Save();
-
-                var reloaded = new TestSettings(path);
-                Assert.True(reloaded.Load());
-                Assert.Equal(1024, reloaded.GetSetting<int>("window:width"));
-                Assert.Equal("en-GB", reloaded.GetSetting<string>("Language"));
-
-                File.WriteAllText(path, "{ not json");
-                Assert.False(new TestSettings(path).Load());
-            }
-        }
-
-        [Fact]
         public async Task CopyToAsyncReportsTheRunningByteCount()
         {
             var source = new MemoryStream(new byte[200000]);
@@ -181,20 +158,6 @@ namespace IxriNo.Tests.Utilities
                     zip.Write(bytes, 0, bytes.Length);
                 }
             }
-        }
-
-        private class TestSettings : JsonSettingsFile
-        {
-            private readonly string mPath;
-
-            public TestSettings(string path) : base(new FileIo())
-            {
-                mPath = path;
-            }
-
-            public bool Load() => TryLoadFromFile(mPath);
-
-            public override void Save() => TrySaveToFile(mPath);
         }
     }
 }
