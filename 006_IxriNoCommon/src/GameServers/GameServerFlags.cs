@@ -30,10 +30,15 @@ namespace IxriNo.Common.GameServers
         RequiresPassword = 1 << 2,
 
         /// <summary>
-        ///     Read by the launcher (001); nothing sets these yet.
+        ///     The names the launcher (001) reads: a priority server asks for a login, and a server
+        ///     without custom nicknames takes the account name.
         /// </summary>
-        IsPriorityGameServer = 1 << 3,
-        IsUnofficialGameServer = 1 << 4,
-        GameSpyAuthenticatedUseAccountName = 1 << 5
+        IsPriorityGameServer = RequiresIxriNoLogin,
+        GameSpyAuthenticatedUseAccountName = DisableCustomNickname,
+
+        /// <summary>
+        ///     Read by the launcher (001): the nickname rule is not enforced. Nothing sets it yet.
+        /// </summary>
+        IsUnofficialGameServer = 1 << 3
     }
 }
