@@ -118,21 +118,12 @@ namespace IxriNo.Common.Applications
         }
 
         /// <summary>
-        /// Converts using the invariant culture. A missing value or one that fails to convert
-        /// returns defaultValue.
+        /// The value converted with the invariant culture, or defaultValue when it is missing.
         /// </summary>
         public T GetExtendedDataValue<T>(string name, T defaultValue)
         {
             string value = GetExtendedDataValue(name, null);
-
-            try
-            {
-                return value is null ? defaultValue : (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
-            }
-            catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
-            {
-                return defaultValue;
-            }
+            return value is null ? defaultValue : (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
         }
 
         public void ClearExtendedDataValues()
