@@ -104,16 +104,19 @@ namespace IxriNo.Stubs.BackendStandIn
     public sealed class ListingsHub : Hub
     {
         private readonly StatusSubscriptions mSubscriptions;
+        private readonly ServerList mServers;
 
-        public ListingsHub(StatusSubscriptions subscriptions)
+        public ListingsHub(StatusSubscriptions subscriptions, ServerList servers)
         {
             mSubscriptions = subscriptions;
+            mServers = servers;
         }
 
         /// <summary>
-        /// Level None ends the subscription.
+        /// Level None ends the subscription; any other level sends the server's current status at
+        /// that level to the subscriber.
         /// </summary>
-        public void SubscribeToServerStatusUpdates(Guid serverId, int statusLevel)
+        public async Task SubscribeToServerStatusUpdates(Guid serverId, int statusLevel)
         {
             var levels = mSubscriptions.Levels.GetOrAdd(Context.ConnectionId, _ => new ConcurrentDictionary<Guid, int>());
             if (statusLevel <= (int)GameServerStatusLevel.None)
@@ -123,6 +126,11 @@ namespace IxriNo.Stubs.BackendStandIn
             else
             {
                 levels[serverId] = statusLevel;
+                var server = mServers.Read().FirstOrDefault(s => s.Id == serverId);
+                if (server != null)
+                {
+                    await Clients.Caller.SendAsync("ServerStatusChanged", serverId, ServerList.StatusAtLevel(server.StatusDto, statusLevel));
+                }
             }
         }
 

@@ -41,9 +41,9 @@ namespace IxriNo.Backend.Connectivity
         #region Properties
 
         /// <summary>
-        /// Always true and does not reflect the outcome of TestConnectivityAsync.
+        /// What the last TestConnectivityAsync found.
         /// </summary>
-        public bool HasConnectionToBackend => true;
+        public bool HasConnectionToBackend => mHasConnectivity;
 
         public bool IsAuthenticationServiceAvailable => IsServiceAvailable("authentication");
 

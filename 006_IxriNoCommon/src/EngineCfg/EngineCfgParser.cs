@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using IxriNo.Utilities;
 using IxriNo.Utilities.Abstractions;
 
@@ -241,8 +242,8 @@ namespace IxriNo.Common.EngineCfg
 
         /// <summary>
         /// Writes only the sections listed in data.Sections, each as a flat block, and does not
-        /// write child sections inside their parents. Values that parse as an int or a bool are
-        /// left unquoted; all others are quoted. Quotes inside a value are not escaped.
+        /// write child sections inside their parents. Values that parse as an int or a bool and hold
+        /// only the letters and digits the parser reads bare are left unquoted; all others are quoted. Quotes inside a value are not escaped.
         /// </summary>
         private static void Write(Stream stream, EngineCfgData data)
         {
@@ -252,7 +253,7 @@ namespace IxriNo.Common.EngineCfg
                 foreach (var de in section.Settings)
                 {
                     string value = de.Value;
-                    if (!int.TryParse(value, out _) && !bool.TryParse(value, out _))
+                    if ((!int.TryParse(value, out _) && !bool.TryParse(value, out _)) || !value.All(char.IsAsciiLetterOrDigit))
                     {
                         value = "\"" + de.Value + "\"";
                     }

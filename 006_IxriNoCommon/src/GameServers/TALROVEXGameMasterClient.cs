@@ -127,9 +127,9 @@ namespace IxriNo.Common.GameServers
 				var serverListEntry = new byte[6];
 				while (true)
 				{
-					// A read may return fewer bytes than asked even when more data follows; any
-					// short read aborts the whole refresh.
-					if (await stream.ReadAsync(serverListEntry, 0, serverListEntry.Length, ct).ConfigureAwait(false) != 6)
+					// Reads until the record is whole, however the bytes arrive; only a connection
+					// closed inside a record aborts the whole refresh.
+					if (await stream.ReadAtLeastAsync(serverListEntry, serverListEntry.Length, false, ct).ConfigureAwait(false) != 6)
 					{
 						throw new InvalidOperationException("Expected to read multiples of 6 bytes of data");
 					}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using IxriNo.Utilities;
@@ -76,7 +77,7 @@ namespace IxriNo.TALROVEX.Armour
                 foreach (var specialDamage in section.Settings)
                 {
                     Warhead warhead = result.Warheads.FirstOrDefault(w => w.Name == specialDamage.Key);
-                    if (warhead != null && float.TryParse(specialDamage.Value, out float percentage))
+                    if (warhead != null && float.TryParse(specialDamage.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float percentage))
                     {
                         warhead.SpecialDamageChance = percentage;
                     }
@@ -132,7 +133,7 @@ namespace IxriNo.TALROVEX.Armour
                 foreach (var viscChance in section.Settings)
                 {
                     Warhead warhead = result.Warheads.FirstOrDefault(w => w.Name == viscChance.Key);
-                    if (warhead != null && float.TryParse(viscChance.Value, out float percentage))
+                    if (warhead != null && float.TryParse(viscChance.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float percentage))
                     {
                         warhead.VisceroidChance = percentage;
                     }
@@ -151,7 +152,7 @@ namespace IxriNo.TALROVEX.Armour
                 foreach (var armourScale in section.Settings)
                 {
                     Warhead warhead = model.Warheads.FirstOrDefault(w => w.Name == armourScale.Key);
-                    if (warhead != null && float.TryParse(armourScale.Value, out float damageScale))
+                    if (warhead != null && float.TryParse(armourScale.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float damageScale))
                     {
                         armour.AddWarheadScale(warhead).Scale = damageScale;
                     }
@@ -165,7 +166,7 @@ namespace IxriNo.TALROVEX.Armour
                 foreach (var armourShield in section.Settings)
                 {
                     Warhead warhead = model.Warheads.FirstOrDefault(w => w.Name == armourShield.Key);
-                    if (warhead != null && float.TryParse(armourShield.Value, out float shieldAbsorbency))
+                    if (warhead != null && float.TryParse(armourShield.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float shieldAbsorbency))
                     {
                         armour.AddWarheadScale(warhead).ShieldAbsorbency = shieldAbsorbency;
                     }

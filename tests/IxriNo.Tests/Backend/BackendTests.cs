@@ -198,13 +198,15 @@ namespace IxriNo.Tests.Backend
                 Assert.Equal(GameServerFlags.RequiresIxrinoLogin, server.Flags);
                 Assert.Equal("alice", Assert.Single((await client.GetServerStatusAsync(server.Id)).Players).Nickname);
 
-                var pushed = new TaskCompletionSource<GameServerStatusEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-                client.GameServerStatusChanged += (sender, e) => pushed.TrySetResult(e);
+                var pushed = System.Threading.Channels.Channel.CreateUnbounded<GameServerStatusEventArgs>();
+                client.GameServerStatusChanged += (sender, e) => pushed.Writer.TryWrite(e);
                 await client.SubscribeToPushNotificationsAsync();
                 await client.SubscribeToServerStatusUpdatesAsync(server.Id, GameServerStatusLevel.Complete);
+                // The subscription is answered with the current status.
+                Assert.Equal("Desert", (await pushed.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10))).Status.MapName);
                 mFixture.Write("servers.json", BackendStandInFixture.Servers("Canyon"));
 
-                var change = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                var change = await pushed.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
                 Assert.Equal(server.Id, change.ServerId);
                 Assert.Equal("Canyon", change.Status.MapName);
                 Assert.Equal("alice", Assert.Single(change.Status.Players).Nickname);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using IxriNo.Backend.Connectivity;
 using IxriNo.Backend.Packages;
 using IxriNo.Common.Applications;
 using IxriNo.Common.ApplicationSettings;
@@ -151,8 +152,12 @@ namespace IxriNo.Tests.Common
             Assert.Equal("alice", alpha.Players[0].Nickname);
             Assert.Equal("GDI", Assert.Single(alpha.Teams).Name);
 
-            mFixture.Write("servers.json", cServers.Replace("{{MAP}}", "Islands"));
+            mFixture.Write("servers.json", cServers.Replace("{{MAP}}", "Islands").TrimEnd(']') + """
+                , { "id": "0b6c2a1e-0000-4000-8000-000000000005", "game": "ren", "channel": "release", "address": "127.0.0.1", "port": 4852,
+                    "status": { "name": "Echo", "map": "Walls", "maxplayers": 16, "started": "2024-01-01T00:00:00+00:00", "remaining": "00:20:00" } } ]
+                """);
             await WaitUntil(() => alpha.Map == "Islands", "the pushed status change is followed");
+            await WaitUntil(() => model.Servers.Any(s => s.Name == "Echo" && s.Map == "Walls"), "a server registered while connected is shown with its status");
         }
 
         [Fact]
@@ -237,6 +242,9 @@ namespace IxriNo.Tests.Common
                 await applications.InitialiseAsync();
                 Assert.Empty(applications.Applications);
                 Assert.Null(await container.Resolve<IUsersModel>().GetUserById(1));
+                var connectivity = container.Resolve<IConnectivityManager>();
+                Assert.False(await connectivity.TestConnectivityAsync());
+                Assert.False(connectivity.HasConnectionToBackend);
             }
         }
 

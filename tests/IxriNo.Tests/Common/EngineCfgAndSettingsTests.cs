@@ -15,7 +15,7 @@ namespace IxriNo.Tests.Common
         [Fact]
         public void EngineCfgIsParsedAndSavedBackUnchanged()
         {
-            const string cText = "Render :\r\n{\r\n  Width = 1024;\r\n  Windowed = true;\r\n  Texture = \"high-res.dds\";\r\n};\r\nSound :\r\n{\r\n  Volume = 80;\r\n};\r\n";
+            const string cText = "Render :\r\n{\r\n  Width = 1024;\r\n  Windowed = true;\r\n  Texture = \"high-res.dds\";\r\n  Gamma = \"-1\";\r\n};\r\nSound :\r\n{\r\n  Volume = 80;\r\n};\r\n";
             using (var folder = new TestFolder())
             {
                 File.WriteAllText(folder.File("engine.cfg"), cText);
@@ -28,6 +28,7 @@ namespace IxriNo.Tests.Common
 
                 parser.SaveToFile(folder.File("copy.cfg"), data);
                 Assert.Equal(cText, File.ReadAllText(folder.File("copy.cfg")));
+                Assert.Equal("-1", parser.ParseFile(folder.File("copy.cfg")).GetSection("Render").GetSetting("Gamma"));
             }
         }
 

@@ -88,7 +88,10 @@ namespace IxriNo.Tests.Common
                     list.Write(new byte[] { 10, 0, 0, 2, 0x12, 0xF0 });
                     list.Write(new byte[] { 10, 0, 0, 1, 0x23, 0x28 });
                     list.Write(Encoding.ASCII.GetBytes("\\final"));
-                    await stream.WriteAsync(list.ToArray());
+                    // The list arrives split inside its first record.
+                    await stream.WriteAsync(list.ToArray().AsMemory(0, 4));
+                    await Task.Delay(300);
+                    await stream.WriteAsync(list.ToArray().AsMemory(4));
 
                     await updated.Task.WaitAsync(TimeSpan.FromSeconds(10));
                     Assert.Equal(new[] { "10.0.0.1:9000", "10.0.0.2:4848" }, master.ServerAddresses.Select(a => a.ToString()));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -179,6 +180,8 @@ namespace IxriNo.Tests.TALROVEX
             {
                 var path = folder.File("armor.ini");
                 File.WriteAllText(path, "[Warhead_Save_IDs]\nSteel=0\nFire=1\n[Armor_Save_IDs]\nFlesh=0\n[Scale_Flesh]\nSteel=1.5\nFire=2\n");
+                // Numbers are read as they are written, whatever the machine's language.
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 
                 var model = ArmourIniFile.LoadFromFile(path);
                 var flesh = model.GetArmourTypeByName("Flesh");
