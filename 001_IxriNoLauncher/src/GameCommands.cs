@@ -197,11 +197,11 @@ namespace IxriNo.Launcher
                     return;
                 }
 
-                //HACK: Priority servers
-                if (GameServer.Flags.HasFlag(GameServerFlags.IsPriorityGameServer) && mAuthenticationModel.User == null)
+                //HACK: Priority servers, and servers that take the account name as the nickname
+                if ((GameServer.Flags.HasFlag(GameServerFlags.IsPriorityGameServer) || GameServer.Flags.HasFlag(GameServerFlags.GameSpyAuthenticatedUseAccountName)) && mAuthenticationModel.User == null)
                 {
                     // PromptUserToLogin always returns false, so a signed-out user never gets past
-                    // this point for a priority server.
+                    // this point for these servers.
                     if (!PromptUserToLogin())
                         return;
                 }

@@ -108,7 +108,7 @@ namespace IxriNo.Launcher
             {
                 string nickname = userSettings.Nickname;
                 // Servers with this flag take the account username as the nickname, which assumes
-                // a signed-in user. With no user, User is null and this throws.
+                // a signed-in user: the join command asks a logged-out user to log in first.
                 if (gameServer.Flags.HasFlag(GameServerFlags.GameSpyAuthenticatedUseAccountName))
                 {
                     nickname = mAuthenticationModel.User.Username;

@@ -355,19 +355,16 @@ namespace IxriNo.Launcher
 					? parser.ParseFile(engineCfgPath)
 					: new EngineCfgData();
 
-				EngineCfgSection renderSection = cfgData.GetSection(cEngineCfgRenderSectionName);
+				// With no render section yet (no engine.cfg), the section is made.
+				EngineCfgSection renderSection = cfgData.GetSection(cEngineCfgRenderSectionName)
+					?? cfgData.CreateSection(cEngineCfgRenderSectionName);
 
-				// If the data has no render section, nothing is changed, but the file is still
-				// written.
-				if (renderSection != null)
-				{
-					// Invariant culture keeps the numbers free of culture-specific formatting, so
-					// the file reads back the same on any locale.
-					renderSection.SetSetting(cEngineCfgWidthSettingName, Video.Resolution.Item1.ToString(System.Globalization.CultureInfo.InvariantCulture));
-					renderSection.SetSetting(cEngineCfgHeightSettingName, Video.Resolution.Item2.ToString(System.Globalization.CultureInfo.InvariantCulture));
-					renderSection.SetSetting(cEngineCfgDisableVSyncSettingName, Video.VSyncEnabled ? "false" : "true");
-					renderSection.SetSetting(cEngineCfgFullscreenModeSettingName, string.Format($"{(int)Video.WindowMode}"));
-				}
+				// Invariant culture keeps the numbers free of culture-specific formatting, so
+				// the file reads back the same on any locale.
+				renderSection.SetSetting(cEngineCfgWidthSettingName, Video.Resolution.Item1.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				renderSection.SetSetting(cEngineCfgHeightSettingName, Video.Resolution.Item2.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				renderSection.SetSetting(cEngineCfgDisableVSyncSettingName, Video.VSyncEnabled ? "false" : "true");
+				renderSection.SetSetting(cEngineCfgFullscreenModeSettingName, string.Format($"{(int)Video.WindowMode}"));
 
 				// The folder is created first so the save does not fail on a first run.
 				if (!System.IO.Directory.Exists(channel.UserDataFolder))

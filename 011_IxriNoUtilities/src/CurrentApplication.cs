@@ -33,7 +33,8 @@ namespace IxriNo.Utilities
         {
             var exefilename = Assembly.GetEntryAssembly().Location;
             directory = Path.GetDirectoryName(exefilename) + Path.DirectorySeparatorChar;
-            filename = Path.GetFileName(exefilename);
+            // The executable that started the process (the launcher's .exe), not its .dll.
+            filename = Path.GetFileName(System.Environment.ProcessPath);
 
             FileVersionInfo info = FileVersionInfo.GetVersionInfo(exefilename);
             // Throws if the file version string is missing or not in dotted numeric form.

@@ -88,6 +88,8 @@ namespace IxriNo.Launcher.Lobby
 			{
 				if (e.StateChange == ConnectionStateChangedEventArgs.StateChangeType.Connected)
 				{
+					// Each connection makes new user objects, so the members of an earlier one go.
+					Users.Clear();
 					LocalUser = CreateUserVm(mLobbyModel.LocalUser);
 				}
 				else if (e.StateChange == ConnectionStateChangedEventArgs.StateChangeType.ConnectionFailed)

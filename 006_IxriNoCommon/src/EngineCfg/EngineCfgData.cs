@@ -18,7 +18,7 @@ namespace IxriNo.Common.EngineCfg
 		/// Only top-level sections are listed here; child sections are reachable only through their
 		/// parent.
 		/// </summary>
-		internal EngineCfgSection CreateSection(string name, EngineCfgSection parent = null)
+		public EngineCfgSection CreateSection(string name, EngineCfgSection parent = null)
 		{
 			var section = new EngineCfgSection(name, parent);
 			if (parent == null)

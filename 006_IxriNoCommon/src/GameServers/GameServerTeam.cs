@@ -8,10 +8,12 @@ namespace IxriNo.Common.GameServers
 	internal class GameServerTeam : IGameServerTeam
 	{
 		public string Name { get; }
+		public byte TeamNumber { get; }
 
-		public GameServerTeam(string name)
+		public GameServerTeam(string name, byte teamNumber)
 		{
 			Name = name ?? throw new ArgumentNullException(nameof(name));
+			TeamNumber = teamNumber;
 		}
 	}
 }

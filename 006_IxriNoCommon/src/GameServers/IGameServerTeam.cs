@@ -9,5 +9,10 @@ namespace IxriNo.Common.GameServers
         ///     Get the team name.
         /// </summary>
         string Name { get; }
+
+        /// <summary>
+        ///     Get the team number, which the team's players carry.
+        /// </summary>
+        byte TeamNumber { get; }
     }
 }

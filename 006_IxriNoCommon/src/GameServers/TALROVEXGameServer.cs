@@ -136,13 +136,13 @@ namespace IxriNo.Common.GameServers
 			// Find teams by servers' team number
 			foreach (var team in teams.OrderBy(t => t.TeamNumber))
 			{
-				// Existing team objects are reused by exact name so consumers holding references
-				// keep them; duplicate names share one object.
-				var newTeam = mTeams.FirstOrDefault(p => p.Name.Equals(team.Name, StringComparison.Ordinal));
+				// Existing team objects are reused by exact name and number so consumers holding
+				// references keep them; duplicates share one object.
+				var newTeam = mTeams.FirstOrDefault(p => p.Name.Equals(team.Name, StringComparison.Ordinal) && p.TeamNumber == team.TeamNumber);
 
 				if (newTeam == null)
 				{
-					newTeam = new GameServerTeam(team.Name);
+					newTeam = new GameServerTeam(team.Name, team.TeamNumber);
 				}
 				updatedTeams.Add(newTeam);
 			}

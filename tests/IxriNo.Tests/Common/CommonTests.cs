@@ -150,7 +150,8 @@ namespace IxriNo.Tests.Common
             model.RequestPerPlayerInformation(alpha.Id, true);
             await WaitUntil(() => alpha.HasPerPlayerInformation && alpha.Players.Count == 1, "the players are read");
             Assert.Equal("alice", alpha.Players[0].Nickname);
-            Assert.Equal("GDI", Assert.Single(alpha.Teams).Name);
+            var team = Assert.Single(alpha.Teams);
+            Assert.Equal(("GDI", (byte)0), (team.Name, team.TeamNumber));
 
             mFixture.Write("servers.json", cServers.Replace("{{MAP}}", "Islands").TrimEnd(']') + """
                 , { "id": "0b6c2a1e-0000-4000-8000-000000000005", "game": "ren", "channel": "release", "address": "127.0.0.1", "port": 4852,

@@ -252,6 +252,13 @@ namespace IxriNo.Tests.Launcher
             File.WriteAllText(engineCfg, "Width = 1024;\r\n");
             settings.LoadSettings(channel);
             Assert.Equal(Tuple.Create(800, 600), settings.Video.Resolution);
+
+            // Saved before engine.cfg exists, the window mode is kept in a new Render section.
+            File.Delete(engineCfg);
+            settings.Video.WindowMode = WindowMode.Borderless;
+            settings.SaveSettings(channel);
+            settings.LoadSettings(channel);
+            Assert.Equal(WindowMode.Borderless, settings.Video.WindowMode);
         }
 
         [Fact]

@@ -190,28 +190,27 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 				return;
 			}
 
-			// Team numbers are the index in the list, and players are grouped by matching
-			// TeamNumber.
+			// Players are grouped by matching their team's TeamNumber.
 			for (byte i = 0; i < teams.Count; ++i)
 			{
 				var team = teams[i];
 
 				GameServerTeamViewModel teamViewModel;
 
-				// A team view model is reused only when the name at the same index is unchanged;
-				// otherwise a new one is inserted and the old one is pushed down and later
+				// A team view model is reused only when the name and number at the same index are
+				// unchanged; otherwise a new one is inserted and the old one is pushed down and later
 				// trimmed.
-				if (Teams.Count > i && string.Equals(Teams[i].Name, team.Name, System.StringComparison.Ordinal))
+				if (Teams.Count > i && string.Equals(Teams[i].Name, team.Name, System.StringComparison.Ordinal) && Teams[i].TeamNumber == team.TeamNumber)
 				{
 					teamViewModel = Teams[i];
 				}
 				else
 				{
-					teamViewModel = new GameServerTeamViewModel(i, team.Name);
+					teamViewModel = new GameServerTeamViewModel(team.TeamNumber, team.Name);
 					mTeams.Insert(i, teamViewModel);
 				}
 
-				teamViewModel.UpdatePlayers(Model.Players.Where(p => p.TeamNumber == i).ToList());
+				teamViewModel.UpdatePlayers(Model.Players.Where(p => p.TeamNumber == team.TeamNumber).ToList());
 			}
 
 			while (Teams.Count > teams.Count)

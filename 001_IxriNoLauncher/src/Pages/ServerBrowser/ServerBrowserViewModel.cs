@@ -195,6 +195,7 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 			}
 
 			// Update the list of available regions.
+			var chosenRegion = FilterRegion;
 			for (var i = FilterRegions.Count - 1; i > 0; i--)
 			{
 				// Clear everything except "any"
@@ -206,12 +207,9 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 				FilterRegions.Add(region);
 			}
 
-			// If the chosen region vanished, the filter falls back to "Any".
-			if (!FilterRegions.Contains(FilterRegion))
-			{
-				// Previous filter no longer valid.
-				FilterRegionIdx = 0;
-			}
+			// The chosen region stays selected while it is still offered; if it vanished, the
+			// filter falls back to "Any".
+			FilterRegionIdx = Math.Max(0, FilterRegions.IndexOf(chosenRegion));
 
 			// Update apps shown in "game filter" toolbar
 			var hiddenApps = mUserSettings.GetSetting<string[]>(cHiddenAppsSettingsPath, Array.Empty<string>());
