@@ -3,7 +3,7 @@ using System;
 namespace IxriNo.Utilities.Environment
 {
     /// <summary>
-    /// Identity of the running executable, as <see cref="CurrentApplication"/> reads it from the entry assembly.
+    /// Identity of the running executable, as <see cref="CurrentApplication"/> reads it.
     /// </summary>
     public class ApplicationInfo : IApplicationInfo
     {
