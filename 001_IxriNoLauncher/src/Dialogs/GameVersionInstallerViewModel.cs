@@ -248,6 +248,7 @@ namespace IxriNo.Launcher.Dialogs
 				{
 					packageVM.DownloadBytesComplete = args.DownloadBytesComplete;
 					packageVM.DownloadBytesTotal = args.DownloadBytesTotal;
+					packageVM.InstallProgressPercent = (float)args.InstallProgressPercent;
 				}
 			}));
 		}

@@ -44,7 +44,7 @@ namespace IxriNo.Launcher.Servicing
 
         public string ErrorMessage { get; private set; }
         public bool IsUpdateAvailable => mLatestVersion != null && mLatestVersion > CurrentVersion;
-        public bool IsCurrentVersionSupported => mMinimumVersion == null || mMinimumVersion < CurrentVersion;
+        public bool IsCurrentVersionSupported => mMinimumVersion == null || mMinimumVersion <= CurrentVersion;
         private List<string> BackedUpFiles { get; } = new List<string>();
         #endregion
 

@@ -246,9 +246,18 @@ namespace IxriNo.Common.GameServers
 							serversUpdated = true;
 							addedServers.Add(server);
 						}
-						// New servers get no per-server status event here, since the list event
-						// announces them.
-						UpdateServerDetails(server, serverDefinition.Status, !isNew);
+						// The list carries Basic statuses; a server held at a fuller level is read
+						// again at that level, so its teams and players are not emptied.
+						if (mStatusLevels.TryGetValue(server.Id, out var heldLevel) && heldLevel > GameServerStatusLevel.Basic)
+						{
+							FetchServerStatus(server.Id, heldLevel);
+						}
+						else
+						{
+							// New servers get no per-server status event here, since the list event
+							// announces them.
+							UpdateServerDetails(server, serverDefinition.Status, !isNew);
+						}
 
 						updatedServers.Add(server);
 					}
@@ -340,6 +349,11 @@ namespace IxriNo.Common.GameServers
 			}
 
 			// Fetch the status for the server at the new status level
+			FetchServerStatus(serverId, desiredLevel);
+		}
+
+		private void FetchServerStatus(Guid serverId, GameServerStatusLevel desiredLevel)
+		{
 			mGameServerHubClient.GetServerStatusAsync(serverId, desiredLevel)
 				.ContinueWith((t) =>
 				{

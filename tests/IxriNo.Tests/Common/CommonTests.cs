@@ -159,6 +159,13 @@ namespace IxriNo.Tests.Common
                 """);
             await WaitUntil(() => alpha.Map == "Islands", "the pushed status change is followed");
             await WaitUntil(() => model.Servers.Any(s => s.Name == "Echo" && s.Map == "Walls"), "a server registered while connected is shown with its status");
+
+            // A list refresh reads Basic statuses, Echo's last; Alpha, held at Complete, keeps its players.
+            var refreshed = false;
+            model.ServerStatusUpdated += (sender, e) => refreshed |= e.GameServer.Name == "Echo";
+            await applications.InitialiseAsync();
+            await WaitUntil(() => refreshed, "the list is refreshed");
+            Assert.Equal(("alice", 1), (Assert.Single(alpha.Players).Nickname, alpha.Teams.Count));
         }
 
         [Fact]

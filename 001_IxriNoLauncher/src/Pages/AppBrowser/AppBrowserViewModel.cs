@@ -156,6 +156,8 @@ namespace IxriNo.Launcher.Pages.AppBrowser
 			// The id is captured before the list is rebuilt because the old view models are
 			// discarded and only the id survives the rebuild.
 			var selectedApplicationId = SelectedApplication?.Application.Id;
+			// The channel's id is kept too, since clearing the application below clears the channel.
+			var selectedChannelId = SelectedApplicationChannel?.Channel.Id;
 			mApplications.Clear();
 
 			foreach (var application in mApplicationsModel.Applications.Where(DoesApplicationMatchFilter))
@@ -171,6 +173,9 @@ namespace IxriNo.Launcher.Pages.AppBrowser
 				// Ids are compared ordinally, so a re-selection only succeeds on an exact,
 				// case-sensitive match.
 				SelectedApplication = mApplications.FirstOrDefault(c => c.Application.Id.Equals(selectedApplicationId, StringComparison.Ordinal));
+				// Selecting it again chose its first channel; the one chosen before is restored while
+				// the application still offers it.
+				SelectedApplicationChannel = mApplicationChannels.FirstOrDefault(c => c.Channel.Id.Equals(selectedChannelId, StringComparison.Ordinal)) ?? SelectedApplicationChannel;
 			}
 
 			// If the previously selected application is no longer available, just select the first application in the list to prevent
