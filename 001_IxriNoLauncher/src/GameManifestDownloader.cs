@@ -35,10 +35,10 @@ namespace IxriNo.Launcher
             // itself when needed.
             DownloadManifestAsync(gameId, gameVersion).ContinueWith( t =>
             {
-                if (t.IsFaulted)
+                if (t.IsFaulted || t.IsCanceled)
                 {
-                    // t.Exception is an AggregateException wrapping the real failure.
-                    gotManifestHandler?.Invoke(null, t.Exception, userState);
+                    // t.Exception is an AggregateException wrapping the real failure; a cancelled task has none.
+                    gotManifestHandler?.Invoke(null, t.Exception ?? (Exception)new TaskCanceledException(t), userState);
                 }
                 else
                 {
