@@ -306,7 +306,9 @@ namespace IxriNo.Launcher {
                 try {
                     // The directory is deleted before the registry keys, so if deleting files
                     // fails the keys remain and the channel still shows as installed.
-                    Directory.Delete(this.ApplicationChannel.InstallDirectory, true);
+                    if (Directory.Exists(this.ApplicationChannel.InstallDirectory)) {
+                        Directory.Delete(this.ApplicationChannel.InstallDirectory, true);
+                    }
                     mRegistry.DeleteKey(this.ApplicationChannel.MachineRegistryKey, RegistryView.Default);
                     mRegistry.DeleteKey(this.ApplicationChannel.UserRegistryKey, RegistryView.Default);
                     InstallationCompleted();
@@ -378,6 +380,11 @@ namespace IxriNo.Launcher {
             // Patch validates against the source and repair validates against the target (current) version
             var manifest = InstallationType == InstallType.REPAIR ? TargetManifest : SourceManifest;
             manifest.ValidateAllFilesAsync(InstallDirectory, (invalidFiles, error, userState) => {
+                if (error != null) {
+                    InstallationFailed("Failed to validate the existing game files", error);
+                    return;
+                }
+
                 // Add all invalid files to the list of required packages, unless the file has been removed since this version
                 foreach (GameManifest.GameManifestFile file in invalidFiles) {
                     // Invalid files are re-resolved against the target manifest, so patch and
@@ -625,7 +632,7 @@ namespace IxriNo.Launcher {
             if (this.RequiredPackages.Count > 0) {
                 var progressHandler = new Progress<PackageDownloadProgress>(NotifyPackageDownloadProgress);
                 mPackageDownloader.DownloadPackagesAsync(this.RequiredPackages.Select(pw => pw.Package).ToList(), progressHandler).ContinueWith(t => {
-                    if (t.IsFaulted) {
+                    if (t.IsFaulted || t.IsCanceled) {
                         InstallationFailed("One or more packages failed to download.", t.Exception?.InnerException ?? t.Exception);
                         return;
                     }

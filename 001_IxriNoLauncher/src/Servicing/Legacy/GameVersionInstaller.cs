@@ -376,7 +376,10 @@ namespace IxriNo.Launcher.Servicing.Legacy
             {
                 try
                 {
-                    Directory.Delete(this.InstallDirectory, true);
+                    if (Directory.Exists(this.InstallDirectory))
+                    {
+                        Directory.Delete(this.InstallDirectory, true);
+                    }
 
                     this.mRegistry.DeleteKey(this.ApplicationChannel.MachineRegistryKey);
                     this.mRegistry.DeleteKey(this.ApplicationChannel.UserRegistryKey);
