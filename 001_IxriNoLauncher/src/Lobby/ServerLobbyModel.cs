@@ -86,6 +86,7 @@ namespace IxriNo.Launcher.Lobby
 			{
 				lock (mLock)
 				{
+					mAuthenticationModel.AuthenticationStateChangedEvent -= AuthenticationStateChanged;
 					mClient?.Dispose();
 					mClient = null;
 				}
