@@ -204,7 +204,7 @@ namespace IxriNo.Launcher
                 {
                     IsDownloading = false;
 
-                    if (t.IsFaulted)
+                    if (t.IsFaulted || t.IsCanceled)
                     {
                         mDiagnostics.LogError($"Failed to download resource file '{Package.Name}'", t.Exception);
                         NotifyComplete(false);
@@ -219,6 +219,7 @@ namespace IxriNo.Launcher
             }
             catch (Exception error)
             {
+                IsDownloading = false;
                 mDiagnostics.LogError($"Failed to start download of resource file '{Package.Name}'", error);
                 NotifyComplete(false);
                 return;
