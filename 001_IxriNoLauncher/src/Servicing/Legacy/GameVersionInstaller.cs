@@ -585,9 +585,13 @@ namespace IxriNo.Launcher.Servicing.Legacy
             }
 
             //Try to add the package file's earliest relevant patch but if it's not available just use the full base package
-            if ((sourceVersion != null) && (file.BasePackageVersion > sourceVersion) && (!AddPrePatchesForFile(file, sourceVersion)))
+            if ((sourceVersion != null) && (file.BasePackageVersion > sourceVersion))
             {
-                return AddFileToRequiredPackages(file, null);
+                if (!AddPrePatchesForFile(file, sourceVersion))
+                {
+                    return AddFileToRequiredPackages(file, null);
+                }
+                sourceVersion = file.BasePackageVersion;
             }
 
             //Add any post/overriding patches
@@ -1070,7 +1074,8 @@ namespace IxriNo.Launcher.Servicing.Legacy
                 //Look up file version in target manifest and skip any we don't need
                 foreach (var filename in gamePackage.RequiredFiles)
                 {
-                    var file = this.TargetManifest.FindFile(filename);
+                    var manifestFilename = filename.EndsWith(".patch", StringComparison.OrdinalIgnoreCase) ? filename.Substring(0, filename.Length - ".patch".Length) : filename;
+                    var file = this.TargetManifest.FindFile(manifestFilename);
                     if (file != null)
                     {
                         var fileVersion = file.UnchangedSince != null ? file.UnchangedSince : this.TargetManifest.GameVersion;
