@@ -256,6 +256,8 @@ namespace IxriNo.Launcher
 
 			// Any refresh drops the selection, which also clears channels and picks the home news
 			// feed.
+			if (SelectedGame == null && selectedGameNews == null)
+				UpdateNewsModel();
 			SelectedGame = null;
 		}
 
@@ -296,6 +298,8 @@ namespace IxriNo.Launcher
 			// Need to make sure this is async to avoid overlapping events setting the same values and causing crashes...
 			dispatcher.BeginInvoke(new Action(() =>
 			{
+				UpdateGameCommands();
+				UpdateShortcuts();
 				// Passing null tells bindings that every property may have changed.
 				NotifyPropertyChanged(null);
 				RaiseCanExecuteChanged();
@@ -339,11 +343,11 @@ namespace IxriNo.Launcher
 				UninstallGameCommand.Dispose();
 				UninstallGameCommand = null;
 			}
-			// LaunchMultiplayerCommand is only cleared without disposal, and no change
-			// notification is raised when it becomes null here.
+			// LaunchMultiplayerCommand is only cleared without disposal.
 			if (LaunchMultiplayerCommand != null)
 			{
 				LaunchMultiplayerCommand = null;
+				NotifyPropertyChanged(nameof(LaunchMultiplayerCommand));
 			}
 
 			// Not-installed or absent channels get an empty menu and no multiplayer command.
