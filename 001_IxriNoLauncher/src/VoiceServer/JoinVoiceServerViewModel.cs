@@ -52,7 +52,10 @@ namespace IxriNo.Launcher.VoiceServer
 			mVoiceServer.Connect(mNickname);
 
 			if(RememberAnswer)
+			{
 				mUserSettings.JoinVoiceServerMode = JoinVoiceServerMode.AlwaysJoin;
+				mUserSettings.Save();
+			}
 
 			RequestCloseWindow();
 		}
