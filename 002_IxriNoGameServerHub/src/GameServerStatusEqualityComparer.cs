@@ -148,6 +148,10 @@ namespace IxriNo.GameServerHub
 			{
 				throw new ArgumentNullException(nameof(obj));
 			}
+			if (!mComparisonTypes.HasFlag(GameServerStatusComparisons.Basic))
+			{
+				return 0;
+			}
 			return obj.Name.GetHashCode() * (obj.MapName?.GetHashCode() ?? 0) * obj.MaxPlayers.GetHashCode();
 		}
 	}
