@@ -349,9 +349,17 @@ namespace IxriNo.ApplicationServicing.Installer
             }
 
             cancellationToken.ThrowIfCancellationRequested();
-            // If CreatePlanAsync failed it has already thrown, so this line is reached only from
-            // Ready.
-            UpdateState(InstallerState.Installing);
+            // Checking for Ready and moving to Installing under one lock stops two concurrent
+            // callers from both running the actions.
+            lock (mStateLock)
+            {
+                if (State != InstallerState.Ready)
+                {
+                    throw new InvalidOperationException($"{nameof(ExecuteAsync)} can only be called when the installer state is '{InstallerState.None}' or '{InstallerState.Ready}' (currently '{State}')");
+                }
+
+                UpdateState(InstallerState.Installing);
+            }
 
             try
             {
