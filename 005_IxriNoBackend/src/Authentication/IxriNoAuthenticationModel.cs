@@ -279,6 +279,8 @@ namespace IxriNo.Backend.Authentication
                 if (response == null || response.Error != null)
                 {
                     mTokenPersistence.RefreshToken = null;
+                    User = null;
+                    SessionToken = null;
                     mAccessToken = null;
                     AuthenticationCompleted(false, LocaliseAuthenticationFailureReason(response?.Error));
                     return false;
