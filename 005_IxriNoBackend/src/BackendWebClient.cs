@@ -284,7 +284,7 @@ namespace IxriNo.Backend
 
 		/// <summary>
 		/// Joins pairs as key=value separated by '&amp;', dropping the trailing '&amp;'; {a:1, b:2}
-		/// becomes "a=1&amp;b=2". Keys and values are sent as given, without URL-encoding.
+		/// becomes "a=1&amp;b=2". Keys and values are URL-encoded.
 		/// </summary>
 		private byte[] EncodePostParameters(IReadOnlyDictionary<string, string> values)
 		{
@@ -297,7 +297,7 @@ namespace IxriNo.Backend
 
 			foreach (var value in values)
 			{
-				postParameters += value.Key + "=" + value.Value + "&";
+				postParameters += WebUtility.UrlEncode(value.Key) + "=" + WebUtility.UrlEncode(value.Value) + "&";
 			}
 
 			return !string.IsNullOrEmpty(postParameters)
