@@ -79,13 +79,13 @@ namespace IxriNo.Backend.Client
         }
 
         /// <summary>
-        /// A null package version becomes null, which never equals the empty string the request
-        /// sent, so unversioned packages fail to match.
+        /// A null package version, and a version missing from the response, count as the empty
+        /// string the request sent, so unversioned packages match.
         /// </summary>
         private static bool DoPackageDetailsMatch(Package p, PackageDetails pd) {
             return StringComparer.Ordinal.Equals(p.Category, pd.Category) &&
                     StringComparer.Ordinal.Equals(p.SubCategory, pd.SubCategory) &&
-                    StringComparer.Ordinal.Equals(p.Version?.ToString(), pd.Version) &&
+                    StringComparer.Ordinal.Equals(p.Version?.ToString() ?? string.Empty, pd.Version ?? string.Empty) &&
                     StringComparer.Ordinal.Equals(p.Name, pd.Name);
         }
 
