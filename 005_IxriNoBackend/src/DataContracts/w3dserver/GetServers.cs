@@ -41,6 +41,8 @@ namespace IxriNo.Backend.DataContracts.w3dserver
 			public int IPAddress { get; set; }
 
 			[DataMember(Name = "game-port", IsRequired = true)]
+			private ushort PortValue { get { return unchecked((ushort)Port); } set { Port = unchecked((short)value); } }
+
 			public short Port { get; set; }
 
 			/// <summary>
