@@ -85,7 +85,7 @@ namespace IxriNo.Backend
         throw new Exception($"Package details returned from '{cApiMethodGetPackageDetails}' API method call contained the following error: \'{error}\'");
       }
 
-      return await DownloadPackageContentAsync(package, packageDetails).ConfigureAwait(false);
+      return await DownloadPackageContentAsync(package, packageDetails, progressCallback).ConfigureAwait(false);
     }
 
     private async Task<string> DownloadPackageContentAsync(Package package, DataContracts.GetPackageDetails.PackageDetails packageDetails, IProgress<PackageProgress> progressCallback = null)
@@ -612,7 +612,15 @@ namespace IxriNo.Backend
                 return;
               }
 
-              ResumeOrReplaceLocalFile(packageState);
+              try
+              {
+                ResumeOrReplaceLocalFile(packageState);
+              }
+              catch (Exception ex)
+              {
+                Diagnostics.LogError($"An error occurred calculating the resume point for package '{pdd.package.ToString()}'", ex);
+                BeginDownloadPackage(packageState);
+              }
             });
 
             return;
