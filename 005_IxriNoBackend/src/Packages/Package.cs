@@ -58,9 +58,9 @@ namespace IxriNo.Backend.Packages
                    string.Equals(other.Name, Name, StringComparison.OrdinalIgnoreCase);
         }
         /// <summary>
-        /// Hashing uses the strings as given, including their case.
+        /// Hashing ignores case in the strings, matching equality.
         /// </summary>
-        public override int GetHashCode() => HashCode.Combine(Category, SubCategory, Version, Name);
+        public override int GetHashCode() => HashCode.Combine(StringComparer.OrdinalIgnoreCase.GetHashCode(Category), SubCategory == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(SubCategory), Version, StringComparer.OrdinalIgnoreCase.GetHashCode(Name));
 
 
         /// <summary>
