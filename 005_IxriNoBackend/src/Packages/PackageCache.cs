@@ -32,7 +32,7 @@ namespace IxriNo.Backend.Packages
             // The pattern first skips the root plus one separator. For example, root "C:\cache" (8
             // chars) skips 9 chars. Then it captures category, an optional subcategory, an
             // optional 3- or 4-part version, and the name before ".package".
-            var packagePattern = new Regex($@"^.{{{rootPath.Length + 1}}}([^\\/]+)[\\/](?:([^\\/]+)[\\/])?(?:(\d+\.\d+\.\d+(?:\.\d+)?)[\\/])?([^\\/]+)\.package$");
+            var packagePattern = new Regex($@"^.{{{rootPath.Length + 1}}}([^\\/]+)[\\/](?:([^\\/]+)[\\/])??(?:(\d+\.\d+\.\d+(?:\.\d+)?)[\\/])?([^\\/]+)\.package$");
 
             foreach (var file in mFileSystem.EnumerateFiles(rootPath, "*", SearchOption.AllDirectories))
             {
