@@ -147,7 +147,7 @@ namespace IxriNo.Backend
 
 
         /// <summary>
-        /// Joins the pairs as key=value&amp;key=value in dictionary order, without URL-escaping. An
+        /// Joins the pairs as key=value&amp;key=value in dictionary order, URL-escaping keys and values. An
         /// empty dictionary gives an empty body. For example, {a:1, b:2} gives "a=1&amp;b=2".
         /// </summary>
         private static byte[] EncodePostParameters(IReadOnlyDictionary<string, string> values)
@@ -158,7 +158,7 @@ namespace IxriNo.Backend
             string content = string.Empty;
             foreach (var pair in values)
             {
-                content += $"{pair.Key}={pair.Value}&";
+                content += $"{WebUtility.UrlEncode(pair.Key)}={WebUtility.UrlEncode(pair.Value)}&";
             }
 
             // Drops the trailing '&' left by the loop.

@@ -45,8 +45,8 @@ namespace IxriNo.Stubs.BackendStandIn
                 return Results.Unauthorized();
             }
 
-            var body = await new StreamReader(context.Request.Body).ReadToEndAsync();
-            var data = body.StartsWith("data=", StringComparison.Ordinal) ? JsonNode.Parse(body.Substring(5)).AsObject() : new JsonObject();
+            var form = context.Request.HasFormContentType ? await context.Request.ReadFormAsync() : null;
+            var data = form != null && form.ContainsKey("data") ? JsonNode.Parse(form["data"].ToString()).AsObject() : new JsonObject();
 
             switch (api + "/" + method)
             {

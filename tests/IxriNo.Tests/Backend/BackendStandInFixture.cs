@@ -118,7 +118,7 @@ namespace IxriNo.Tests.Backend
         {
             return $$"""
                 [
-                  { "id": 1, "username": "alice", "password": "secret", "displayname": "Alice", "userlevel": "tester",
+                  { "id": 1, "username": "alice", "password": "Xmas%2024&+", "displayname": "Alice", "userlevel": "tester",
                     "studio-userlevels": { "studio-a": "staff" }, "avatar-uri": "http://127.0.0.1/avatars/1.png" },
                   { "id": 2, "username": "bob", "password": "hunter2", "displayname": "Bob", "userlevel": "user" },
                   { "id": 3, "username": "carol", "password": "pass", "displayname": "Carol", "userlevel": "user", "token-lifetime": {{carolTokenLifetime}} }

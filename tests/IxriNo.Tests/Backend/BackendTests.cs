@@ -38,7 +38,7 @@ namespace IxriNo.Tests.Backend
                 var changes = new List<AuthenticationStateChange>();
                 model.AuthenticationStateChangedEvent += (sender, e) => changes.Add(((AuthenticationStateChangedEventArgs)e).StateChange);
 
-                Assert.True(await model.TryLogonAsync("Alice", "secret"));
+                Assert.True(await model.TryLogonAsync("Alice", "Xmas%2024&+"));
                 Assert.Equal(AuthenticationStateChange.AttemptingAuthentication, changes.First());
                 Assert.Equal(AuthenticationStateChange.AuthenticatedSuccessfully, changes.Last());
                 Assert.Equal(UserLevels.cStaff, model.GetUserLevelForStudio("studio-a"));
