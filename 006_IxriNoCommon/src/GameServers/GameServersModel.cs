@@ -145,6 +145,7 @@ namespace IxriNo.Common.GameServers
 				mPingServersTimer.Dispose();
 
 				mApplications.ApplicationsUpdated -= ApplicationsModel_ApplicationsListUpdatedEventHandler;
+				mGameServerHubClient.GameServerRegistered -= GameServerHubClient_GameServerRegistered;
 				mAuthenticationModel.AuthenticationStateChangedEvent -= AuthenticationModel_AuthenticationStateChangedEvent;
 				mGameServerHubClient.GameServerStatusChanged -= GameServerHubClient_GameServerStatusChanged;
 				mGameServerHubClient.GameServerUnregistered -= GameServerHubClient_GameServerUnregistered;
@@ -311,6 +312,11 @@ namespace IxriNo.Common.GameServers
 			// A new server starts at Basic level and is subscribed right away, so pushed status
 			// arrives without a separate request.
 			server = GameServerFactory.Create(serverDefinition.Id, channel);
+			if (server == null)
+			{
+				createdNew = false;
+				return null;
+			}
 			server.Address = serverDefinition.Address;
 			server.Port = serverDefinition.Port;
 			server.Region = serverDefinition.Region;
