@@ -76,7 +76,7 @@ namespace IxriNo.Common.GameServers
 			{
 				CloseQuerySocket();
 
-				mUdpClient = new UdpClient();
+				mUdpClient = new UdpClient(endpoint.AddressFamily);
 				mUdpClient.Connect(endpoint);
 
 				mUdpClient.BeginReceive(ReadSocket, endpoint);
