@@ -76,7 +76,7 @@ namespace IxriNo.Common.GameServers
 			{
 				CloseQuerySocket();
 
-				mUdpClient = new UdpClient();
+				mUdpClient = new UdpClient(ServerEndPoint.AddressFamily);
 				mUdpClient.Connect(ServerEndPoint);
 
 				mUdpClient.BeginReceive(ReadSocket, null);
@@ -223,7 +223,7 @@ namespace IxriNo.Common.GameServers
 			match = Regex.Match(datastring, @"\\hostport\\(\d+)\\");
 			if (match.Success)
 			{
-				s.HostPort = Convert.ToInt16(match.Groups[1].Value, CultureInfo.InvariantCulture);
+				s.HostPort = unchecked((short) Convert.ToUInt16(match.Groups[1].Value, CultureInfo.InvariantCulture));
 			}
 
 			match = Regex.Match(datastring, @"\\hostname\\([^\\]+)\\");
