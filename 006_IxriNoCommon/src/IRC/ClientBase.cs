@@ -301,6 +301,8 @@ namespace IxriNo.Common.IRC
           this.mTcpClient.Close();
           this.mTcpClient = null;
 
+          this.IsConnected = false;
+
           this.NotifyConnectionStateChanged(ConnectionStateChangedEventArgs.StateChangeType.Disconnected, ex.Message);
         }
       }
@@ -539,6 +541,11 @@ namespace IxriNo.Common.IRC
         string[] channelUsers = match.Groups[3].Value.Split(' ');
 
         Channel channel = this.FindChannelByName(channelName);
+
+        if (channel == null)
+        {
+          return;
+        }
 
         var users = this.ParseNamesList(channelUsers);
 
