@@ -49,7 +49,14 @@ namespace IxriNo.Common
 			// Zero means no timer is created, so refreshes only happen when a caller asks for one.
 			if (RefreshInterval > 0)
 			{
-				mRefreshTimer = new Timer((o) => BeginRefresh());
+				mRefreshTimer = new Timer((o) =>
+				{
+					BeginRefresh();
+					if (!IsDisposed)
+					{
+						SetRefreshTimer();
+					}
+				});
 				SetRefreshTimer();
 			}
 		}
