@@ -108,7 +108,7 @@ namespace IxriNo.Utilities.Configuration
 			}
 			else
 			{
-				// Loaded numbers are always long. This converts them to the requested type, for
+				// Loaded numbers are long or double. This converts them to the requested type, for
 				// example a long 5 to int 5, and it throws when the value does not fit.
 				result = (TSettingType)Convert.ChangeType(settingValue, typeof(TSettingType), CultureInfo.InvariantCulture);
 			}
@@ -576,13 +576,13 @@ namespace IxriNo.Utilities.Configuration
 						{
 							if (currentSettingArray != null)
 							{
-								// GetInt64 throws for fractional numbers, so a saved float or
-								// double makes the load fail.
-								currentSettingArray.Add(reader.GetInt64());
+								// Whole numbers load as long, and any other number loads as
+								// double.
+								currentSettingArray.Add(reader.TryGetInt64(out long arrayLongValue) ? (object)arrayLongValue : reader.GetDouble());
 							}
 							else if (currentSettingName != null)
 							{
-								SetSetting(GetFullSettingPath(settingCategories, currentSettingName), reader.GetInt64());
+								SetSetting(GetFullSettingPath(settingCategories, currentSettingName), reader.TryGetInt64(out long settingLongValue) ? (object)settingLongValue : reader.GetDouble());
 								currentSettingName = null;
 							}
 
