@@ -123,7 +123,7 @@ namespace IxriNo.Utilities
                     stream.Seek(offset, SeekOrigin.Begin);
 
                     var buffer = new byte[10 * 1024];
-                    long bytesLeft = length;
+                    long bytesLeft = length >= 0 ? length : long.MaxValue;
 
                     while (bytesLeft > 0)
                     {
