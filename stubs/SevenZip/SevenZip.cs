@@ -23,6 +23,17 @@ namespace SevenZip.Compression.LZMA
     /// </summary>
     public class Encoder
     {
+        /// <summary>
+        /// Writes the 5 property bytes that Code encodes with.
+        /// </summary>
+        public void WriteCoderProperties(Stream outStream)
+        {
+            using (var lzma = new LzmaStream(LzmaEncoderProperties.Default, false, Stream.Null))
+            {
+                outStream.Write(lzma.Properties, 0, lzma.Properties.Length);
+            }
+        }
+
         public void Code(Stream inStream, Stream outStream, long inSize, long outSize, ICodeProgress progress)
         {
             var buffer = new byte[81920];

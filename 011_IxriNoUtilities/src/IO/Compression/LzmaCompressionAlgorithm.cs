@@ -14,14 +14,20 @@ namespace IxriNo.Utilities.IO.Compression
     public class LzmaCompressionAlgorithm : ICompressionAlgorithm
     {
         /// <summary>
-        /// Zero sizes are passed to the encoder, and only the encoded data is written: no
-        /// properties or length header come before it.
+        /// Zero sizes are passed to the encoder; the encoded data is preceded by the 5-byte
+        /// properties block and the input size as 8 bytes, least significant first.
         /// </summary>
         public Task CompressToAsync(Stream input, Stream output, IProgress<CompressionProgress> progress = null, CancellationToken ct = default)
         {
             return Task.Run(() =>
             {
                 var encoder = new Encoder();
+                encoder.WriteCoderProperties(output);
+                long inputSize = input.Length - input.Position;
+                for (int i = 0; i < 8; i++)
+                {
+                    output.WriteByte((byte)(inputSize >> (8 * i)));
+                }
 
                 // The token only stops the task before it starts; it is not checked during
                 // encoding.
