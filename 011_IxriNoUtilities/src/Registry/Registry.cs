@@ -188,7 +188,9 @@ namespace IxriNo.Utilities.Registry
         public bool DeleteValue(string path, string valueName, RegistryView view = RegistryView.Default)
         {
             try {
-                (OpenKey(path, view, false) as RegistryKey)?.DeleteValue(valueName);
+                (var hive, var key) = ParsePath(path);
+                var baseKey = RegistryKey.OpenBaseKey(hive, view);
+                baseKey?.OpenSubKey(key, true)?.DeleteValue(valueName);
                 return true;
             }
             catch (Exception) {
