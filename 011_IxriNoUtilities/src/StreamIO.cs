@@ -25,11 +25,19 @@ namespace IxriNo.Utilities
             }
 
             byte[] buf = new byte[numBytes];
-            // One Read call may return fewer bytes than asked even before the end of the stream;
-            // any shortfall is reported as EndOfStreamException.
-            if (numBytes != stream.Read(buf, 0, numBytes))
+            // One Read call may return fewer bytes than asked even before the end of the stream,
+            // so reading repeats until the buffer is full; only the end of the stream is reported
+            // as EndOfStreamException.
+            int total = 0;
+            while (total < numBytes)
             {
-                throw new EndOfStreamException();
+                int read = stream.Read(buf, total, numBytes - total);
+                if (read <= 0)
+                {
+                    throw new EndOfStreamException();
+                }
+
+                total += read;
             }
 
             return buf;
