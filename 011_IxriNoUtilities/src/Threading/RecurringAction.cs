@@ -27,9 +27,14 @@ namespace IxriNo.Utilities.Threading
         public void Dispose()
         {
             mRefreshTimer.Dispose();
-            // Cancels a run that is still in progress so it does not outlive this object.
-            mRefreshCancellationSource?.Cancel();
-            mRefreshCancellationSource?.Dispose();
+            lock (mRefreshLock)
+            {
+                mDisposed = true;
+                // Cancels a run that is still in progress so it does not outlive this object.
+                mRefreshCancellationSource?.Cancel();
+                mRefreshCancellationSource?.Dispose();
+                mRefreshCancellationSource = null;
+            }
         }
 
         /// <summary> Immediately invokes the action. </summary>
@@ -44,6 +49,11 @@ namespace IxriNo.Utilities.Threading
 
             lock (mRefreshLock)
             {
+                if (mDisposed)
+                {
+                    return;
+                }
+
                 // Starting a new run cancels the token of the previous one, so overlapping runs
                 // are asked to stop.
                 mRefreshCancellationSource?.Cancel();
@@ -78,5 +88,6 @@ namespace IxriNo.Utilities.Threading
         private readonly Timer mRefreshTimer;
         private CancellationTokenSource? mRefreshCancellationSource;
         private readonly object mRefreshLock = new object();
+        private bool mDisposed;
     }
 }
