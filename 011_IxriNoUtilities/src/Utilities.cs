@@ -76,7 +76,7 @@ namespace IxriNo.Utilities
             var files = Directory.GetFiles(directory);
             foreach (string f in files)
             {
-                result.Add(f.Replace(rootdirectory, ""));
+                result.Add(f.StartsWith(rootdirectory, StringComparison.Ordinal) ? f.Substring(rootdirectory.Length) : f.Replace(rootdirectory, ""));
             }
 
             var subdirectories = Directory.GetDirectories(directory);
