@@ -43,7 +43,7 @@ namespace IxriNo.Utilities
 
                         // The archive stays open through the using on the ZipFile and is read in
                         // two passes over the entries.
-                        zip.IsStreamOwner = false;
+                        zip.IsStreamOwner = true;
 
                         // Testing the whole archive first means a corrupt archive fails before
                         // anything is written.
