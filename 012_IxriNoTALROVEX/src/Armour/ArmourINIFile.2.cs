@@ -1,6 +1,7 @@
 using IxriNo.Utilities.Extensions;
 using IxriNo.Utilities.Ini;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using static IxriNo.TALROVEX.Armour.SpecialDamage;
@@ -75,7 +76,7 @@ namespace IxriNo.TALROVEX.Armour
                 {
                     var warhead = model.Warheads.FirstOrDefault(w => w.Name == kv.Key);
                     float probability;
-                    if (warhead != null && float.TryParse(kv.Value, out probability))
+                    if (warhead != null && float.TryParse(kv.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out probability))
                     {
                         warhead.SpecialDamageChance = probability;
                     }
@@ -129,7 +130,7 @@ namespace IxriNo.TALROVEX.Armour
                 {
                     var warhead = model.Warheads.FirstOrDefault(w => w.Name == viscChance.Key);
                     float probability;
-                    if (warhead != null && float.TryParse(viscChance.Value, out probability))
+                    if (warhead != null && float.TryParse(viscChance.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out probability))
                     {
                         warhead.VisceroidChance = probability;
                     }
@@ -153,7 +154,7 @@ namespace IxriNo.TALROVEX.Armour
                 {
                     var warhead = model.Warheads.FirstOrDefault(w => w.Name == armourScale.Key);
                     float scale;
-                    if (warhead != null && float.TryParse(armourScale.Value, out scale))
+                    if (warhead != null && float.TryParse(armourScale.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out scale))
                     {
                         // AddWarheadScale is called for the Scale_ and Shield_ entries of the same
                         // warhead, so both values are meant to end up on one entry.
@@ -169,7 +170,7 @@ namespace IxriNo.TALROVEX.Armour
                 {
                     var warhead = model.Warheads.FirstOrDefault(w => w.Name == armourShield.Key);
                     float shieldAbsorbency;
-                    if (warhead != null && float.TryParse(armourShield.Value, out shieldAbsorbency))
+                    if (warhead != null && float.TryParse(armourShield.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out shieldAbsorbency))
                     {
                         armour.AddWarheadScale(warhead).ShieldAbsorbency = shieldAbsorbency;
                     }
@@ -235,7 +236,7 @@ namespace IxriNo.TALROVEX.Armour
 
                 if (warhead.SpecialDamage != null)
                 {
-                    iniFile.SetSetting("Special_Damage_Types", warhead.Name, warhead.SpecialDamage.Type.ToString());
+                    iniFile.SetSetting("Special_Damage_Type", warhead.Name, warhead.SpecialDamage.Type.ToString());
                     iniFile.SetSetting("Special_Damage_Probability", warhead.Name, warhead.SpecialDamageChance.ToInvariantString());
                 }
 
@@ -286,7 +287,10 @@ namespace IxriNo.TALROVEX.Armour
             {
                 var specialDamageSubsection = "Special_Damage_" + specialDamage.Type.ToString();
 
-                iniFile.SetSetting(specialDamageSubsection, "Warhead", specialDamage.Warhead.Name);
+                if (specialDamage.Warhead != null)
+                {
+                    iniFile.SetSetting(specialDamageSubsection, "Warhead", specialDamage.Warhead.Name);
+                }
                 iniFile.SetSetting(specialDamageSubsection, "Duration", specialDamage.DurationSeconds.ToInvariantString());
                 iniFile.SetSetting(specialDamageSubsection, "Scale", specialDamage.Damage.ToInvariantString());
 
