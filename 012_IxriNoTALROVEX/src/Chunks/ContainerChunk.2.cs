@@ -12,7 +12,7 @@ namespace IxriNo.TALROVEX.Chunks
     public abstract class ContainerChunk<F, CF> : Chunk<F>, IContainerChunk where F : IChunkFactory<F>, new() where CF : IChunkFactory<CF>, new()
     {
         #region "Chunks"
-        List<Chunk<CF>> m_children;
+        List<Chunk<CF>> m_children = new List<Chunk<CF>>();
      
         public override bool HasChildren
         {
