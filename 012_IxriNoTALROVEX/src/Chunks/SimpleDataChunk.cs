@@ -23,7 +23,7 @@ namespace IxriNo.TALROVEX.Chunks
             // Data stays null until read, so Size fails on a chunk that was never read.
             Data = new byte[bytes];
 
-            source.Read(Data, 0, (int)bytes);
+            source.ReadExactly(Data, 0, (int)bytes);
         }
 
         protected override void WriteData(Stream dest) => dest.Write(Data, 0, (int)Size);
