@@ -140,6 +140,9 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX {
                 pivot.Rotation.Q2 = StreamIO.ReadFloat(source);
                 pivot.Rotation.Q3 = StreamIO.ReadFloat(source);
             }
+
+            // the root pivot is now part of the list, so the header describes the current layout
+            if (idx == 1) { header.Version = 0x0002FFFF; }
         }
 
         protected override void WriteData(Stream dest) {
