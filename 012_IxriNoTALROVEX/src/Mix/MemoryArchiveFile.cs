@@ -21,7 +21,7 @@ namespace IxriNo.TALROVEX.Mix
         public MemoryArchiveFile(string name)
         {
             FileName = name;
-            FileNameCRC = W3DCRC.CRC(name);
+            FileNameCrc = W3DCRC.CRC(name);
             memoryStream = new MemoryStream();
         }
 
@@ -38,7 +38,7 @@ namespace IxriNo.TALROVEX.Mix
                 return (int)memoryStream.Length;
             }
             // swallow updates...
-            internal set
+            protected set
             {
             }
         }
@@ -47,7 +47,7 @@ namespace IxriNo.TALROVEX.Mix
         /// Method to copy the file data to a destination stream
         /// </summary>
         /// <param name="s"></param>
-        public override void CopyTo(Stream s)
+        public void CopyTo(Stream s)
         {
             // Rewinds first, because writes through Stream leave the position at the end, and
             // copying from there would copy nothing.
