@@ -33,15 +33,14 @@ namespace IxriNo.TALROVEX.Mix
                 throw new ArgumentException("Cannot create a patch to or from a patch archive");
             }
 
-            // Removal and addition checks compare names case-sensitively, while the changed-file
-            // check below ignores case.
+            // Removal and addition checks ignore case, as does the changed-file check below.
             var removedFiles = oldArchive.MixFiles
-                .Where(f => !newArchive.MixFiles.Select(nf => nf.FileName).Contains(f.FileName));
+                .Where(f => !newArchive.MixFiles.Any(nf => nf.FileName.EqualsOrdinalIgnoreCase(f.FileName)));
 
             var updatedFiles = new List<MixArchiveFileBase>();
 
             updatedFiles.AddRange(
-                newArchive.MixFiles.Where(f => !oldArchive.MixFiles.Select(of => of.FileName).Contains(f.FileName)));
+                newArchive.MixFiles.Where(f => !oldArchive.MixFiles.Any(of => of.FileName.EqualsOrdinalIgnoreCase(f.FileName))));
 
             foreach (var file in newArchive.MixFiles)
             {
@@ -95,8 +94,8 @@ namespace IxriNo.TALROVEX.Mix
                 {
                     int length = (remainingBytes > data1.Length) ? data1.Length : (int)remainingBytes;
 
-                    s1.Read(data1, 0, length);
-                    s2.Read(data2, 0, length);
+                    ReadBlock(s1, data1, length);
+                    ReadBlock(s2, data2, length);
 
                     remainingBytes -= length;
 
@@ -110,6 +109,20 @@ namespace IxriNo.TALROVEX.Mix
             }
 
             return true;
+        }
+
+        private static void ReadBlock(Stream stream, byte[] buffer, int count)
+        {
+            int offset = 0;
+            while (offset < count)
+            {
+                int read = stream.Read(buffer, offset, count - offset);
+                if (read == 0)
+                {
+                    break;
+                }
+                offset += read;
+            }
         }
 
     }

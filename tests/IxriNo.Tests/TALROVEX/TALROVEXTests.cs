@@ -129,8 +129,8 @@ namespace IxriNo.Tests.TALROVEX
             {
                 var oldPath = folder.File("always.dat");
                 var newPath = folder.File("new.dat");
-                File.WriteAllBytes(oldPath, Mix(("a.ini", "alpha"), ("b.ini", "bravo"), ("same.ini", "same")));
-                File.WriteAllBytes(newPath, Mix(("a.ini", "ALPHA"), ("c.ini", "charlie"), ("same.ini", "same")));
+                File.WriteAllBytes(oldPath, Mix(("a.ini", "alpha"), ("b.ini", "bravo"), ("d.ini", "delta"), ("same.ini", "same")));
+                File.WriteAllBytes(newPath, Mix(("a.ini", "ALPHA"), ("c.ini", "charlie"), ("D.INI", "DELTA"), ("same.ini", "same")));
 
                 MixArchive patch;
                 using (var oldArchive = new MixArchive(oldPath))
@@ -138,7 +138,7 @@ namespace IxriNo.Tests.TALROVEX
                 {
                     patch = Patcher.CreatePatch(oldArchive, newArchive);
                 }
-                Assert.Equal(new[] { ".ixrino.patch", "a.ini", "c.ini" }, patch.MixFiles.Select(f => f.FileName).OrderBy(n => n));
+                Assert.Equal(new[] { ".ixrino.patch", "a.ini", "c.ini", "D.INI" }, patch.MixFiles.Select(f => f.FileName).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
 
                 using (var patcher = new MixArchivePatcher())
                 {
@@ -149,8 +149,8 @@ namespace IxriNo.Tests.TALROVEX
 
                 using (var patched = new MixArchive(oldPath))
                 {
-                    Assert.Equal(new[] { "a.ini", "c.ini", "same.ini" }, patched.MixFiles.Select(f => f.FileName).OrderBy(n => n));
-                    Assert.Equal(new[] { "ALPHA", "charlie", "same" }, new[] { "a.ini", "c.ini", "same.ini" }.Select(n => Text(patched, n)));
+                    Assert.Equal(new[] { "a.ini", "c.ini", "D.INI", "same.ini" }, patched.MixFiles.Select(f => f.FileName).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
+                    Assert.Equal(new[] { "ALPHA", "charlie", "DELTA", "same" }, new[] { "a.ini", "c.ini", "d.ini", "same.ini" }.Select(n => Text(patched, n)));
                 }
             }
         }
