@@ -2,6 +2,7 @@ using IxriNo.Utilities.Extensions;
 using IxriNo.Utilities.Ini;
 using IxriNo.TALROVEX.Armour;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using static IxriNo.TALROVEX.Armour.SpecialDamage;
@@ -88,8 +89,8 @@ namespace IxriNo.TALROVEX.SurfaceEffects
 
                     float damageRate;
                     // Values that do not parse leave the default rate in place. The parse uses the
-                    // current culture, while Save writes invariant text.
-                    if (surfaceType != null && float.TryParse(kv.Value, out damageRate))
+                    // invariant culture, matching the invariant text that Save writes.
+                    if (surfaceType != null && float.TryParse(kv.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out damageRate))
                     {
                         surfaceType.DamageRate = damageRate;
                     }
@@ -124,23 +125,23 @@ namespace IxriNo.TALROVEX.SurfaceEffects
 
             // Each numeric key is optional. An empty default never parses, so a missing key keeps
             // the existing value.
-            if (float.TryParse(section.Get("DecalSize", ""), out newValue))
+            if (float.TryParse(section.Get("DecalSize", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out newValue))
             {
                 hitter.DecalSize = newValue;
             }
-            if (float.TryParse(section.Get("DecalSizeRandom", ""), out newValue))
+            if (float.TryParse(section.Get("DecalSizeRandom", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out newValue))
             {
                 hitter.DecalSizeRandom = newValue;
             }
-            if (float.TryParse(section.Get("Duration", ""), out newValue))
+            if (float.TryParse(section.Get("Duration", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out newValue))
             {
                 hitter.Duration = newValue;
             }
-            if (float.TryParse(section.Get("Friction", ""), out newValue))
+            if (float.TryParse(section.Get("Friction", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out newValue))
             {
                 hitter.Friction = newValue;
             }
-            if (float.TryParse(section.Get("Drag", ""), out newValue))
+            if (float.TryParse(section.Get("Drag", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out newValue))
             {
                 hitter.Drag = newValue;
             }
