@@ -37,9 +37,7 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX
     {
       // The body is kept as raw bytes and not parsed.
       Data = new byte[bytes];
-      // A single Read call may return fewer bytes than asked for, and its return value is not
-      // checked here.
-      source.Read(Data, 0, (int)bytes);
+      source.ReadExactly(Data, 0, (int)bytes);
     }
 
     protected override void WriteData(Stream dest)
