@@ -29,7 +29,7 @@ namespace IxriNo.TALROVEX.Chunks
             // Data is null before Read, so Size and Write throw.
             Data = new byte[bytes];
 
-            source.Read(Data, 0, (int)bytes);
+            source.ReadExactly(Data, 0, (int)bytes);
         }
 
         protected override void WriteData(Stream dest) => dest.Write(Data, 0, (int)Size);
