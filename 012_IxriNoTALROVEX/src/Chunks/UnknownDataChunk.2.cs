@@ -41,7 +41,7 @@ namespace IxriNo.TALROVEX.Chunks
                 throw new IOException("Chunked file appears to be corrupted");
 
             Data = new byte[bytes];
-            source.Read(Data, 0, (int)bytes);
+            source.ReadExactly(Data, 0, (int)bytes);
         }
 
         protected override void WriteData(Stream dest)
