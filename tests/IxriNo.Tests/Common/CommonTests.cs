@@ -228,7 +228,6 @@ namespace IxriNo.Tests.Common
             var factory = mContainer.Resolve<IApplicationChannelFactory>();
             var ecw = (EcwApplicationChannel)factory.Create(new Application("ecw", "ECW", "games", "talrovex-game-ecw", factory), "release", "Release");
             ecw.CurrentVersion = new Version(2, 0, 0, 0);
-            ecw.CurrentVersion = new Version(2, 0, 0, 0);
             var folder = Directory.CreateDirectory(mFolder.File("ecw")).FullName;
             File.WriteAllText(Path.Combine(folder, "game300.exe"), "");
             Assert.True(ecw.TryImportInstallation(folder));
