@@ -25,20 +25,9 @@ namespace IxriNo.Utilities
             }
 
             byte[] buf = new byte[numBytes];
-            // One Read call may return fewer bytes than asked even before the end of the stream,
-            // so reading repeats until the buffer is full; only the end of the stream is reported
-            // as EndOfStreamException.
-            int total = 0;
-            while (total < numBytes)
-            {
-                int read = stream.Read(buf, total, numBytes - total);
-                if (read <= 0)
-                {
-                    throw new EndOfStreamException();
-                }
-
-                total += read;
-            }
+            // Reads until the buffer is full; only the end of the stream is reported as
+            // EndOfStreamException.
+            stream.ReadExactly(buf, 0, numBytes);
 
             return buf;
         }

@@ -1,5 +1,5 @@
 // Stand-in for the launcher's backend: the apis/... methods that 005's clients POST to (form body
-// "data=<json>", not URL-encoded) and the manifest host that 004 reads. Users, services,
+// "data=<json>", URL-encoded) and the manifest host that 004 reads. Users, services,
 // applications, news, package files and manifests come from the data folder; tokens are issued and
 // kept in memory while it runs.
 using System;

@@ -94,8 +94,8 @@ namespace IxriNo.TALROVEX.Mix
                 {
                     int length = (remainingBytes > data1.Length) ? data1.Length : (int)remainingBytes;
 
-                    ReadBlock(s1, data1, length);
-                    ReadBlock(s2, data2, length);
+                    s1.ReadAtLeast(data1.AsSpan(0, length), length, throwOnEndOfStream: false);
+                    s2.ReadAtLeast(data2.AsSpan(0, length), length, throwOnEndOfStream: false);
 
                     remainingBytes -= length;
 
@@ -109,20 +109,6 @@ namespace IxriNo.TALROVEX.Mix
             }
 
             return true;
-        }
-
-        private static void ReadBlock(Stream stream, byte[] buffer, int count)
-        {
-            int offset = 0;
-            while (offset < count)
-            {
-                int read = stream.Read(buffer, offset, count - offset);
-                if (read == 0)
-                {
-                    break;
-                }
-                offset += read;
-            }
         }
 
     }
