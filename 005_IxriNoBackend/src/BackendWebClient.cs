@@ -98,9 +98,9 @@ namespace IxriNo.Backend
 			{
 				PostAsync(url, postParameters, responseStream, null, progressCallback, userState, CancellationToken.None).ContinueWith(t =>
 				{
-					if (t.IsFaulted)
+					if (t.IsFaulted || t.IsCanceled)
 					{
-						completeHandler(url, t.Exception, userState);
+						completeHandler(url, t.Exception ?? (Exception)new TaskCanceledException(t), userState);
 					}
 					else
 					{
@@ -112,9 +112,9 @@ namespace IxriNo.Backend
 			{
 				GetAsync(url, progressCallback, userState).ContinueWith(t =>
 				{
-					if (t.IsFaulted)
+					if (t.IsFaulted || t.IsCanceled)
 					{
-						completeHandler(url, t.Exception, userState);
+						completeHandler(url, t.Exception ?? (Exception)new TaskCanceledException(t), userState);
 					}
 					else
 					{
