@@ -71,28 +71,27 @@ namespace IxriNo.Backend.Connectivity
         /// </summary>
         /// <returns>True if successfully connected, otherwise Fase</returns>
         public async Task<bool> TestConnectivityAsync() {
-            bool previousConnectivityState;
+            bool connectivityChanged;
 
             try {
                 GetServiceStatus.Response result = await InvokeApiAsync<GetServiceStatus.Response>(GetServiceStatus.ApiMethodName, new Dictionary<string, string>()).ConfigureAwait(false);
 
                 UpdateServiceStatuses(result);
 
-                // Despite its name, this holds whether the state changed: true only if the backend
-                // was previously unreachable.
-                previousConnectivityState = !mHasConnectivity;
+                // True only if the backend was previously unreachable.
+                connectivityChanged = !mHasConnectivity;
                 mHasConnectivity = true;
             } catch (Exception ex) {
                 Diagnostics.LogError("Error occured whilst testing connectivity", ex);
 
                 // True only if the backend was previously reachable, so the event fires just on
                 // the transition to offline.
-                previousConnectivityState = mHasConnectivity;
+                connectivityChanged = mHasConnectivity;
                 mHasConnectivity = false;
             }
 
             // Fire 'ConnectivityChanged' event if appropriate
-            if (previousConnectivityState) {
+            if (connectivityChanged) {
                 ConnectivityChanged?.Invoke(this, EventArgs.Empty);
             }
 
@@ -106,11 +105,11 @@ namespace IxriNo.Backend.Connectivity
         private void UpdateServiceStatuses(GetServiceStatus.Response result) {
             // Services missing from the response keep their last known state; they are not reset.
             foreach (KeyValuePair<string, bool> kvp in result.Services) {
-                bool previousChanged = IsServiceAvailable(kvp.Key);
+                bool wasAvailable = IsServiceAvailable(kvp.Key);
 
                 // Comparing against IsServiceAvailable means a service first reported as false
                 // raises no event, since absence already reads as false.
-                if (kvp.Value != previousChanged) {
+                if (kvp.Value != wasAvailable) {
                     mServiceStates[kvp.Key] = kvp.Value;
                     ServiceAvailabilityChanged?.Invoke(this, kvp.Key);
                 }
