@@ -38,7 +38,7 @@ namespace IxriNo.Backend.Authentication
 
         public UserAccount? User { get; private set; }
 
-        public int CurrentUserLevel => User?.UserLevel ?? 0;
+        public int CurrentUserLevel => User?.UserLevel ?? UserLevels.cNotAuthenticated;
 
         /// <summary>
         /// Kept alongside its expiry so GetTokenAsync can decide whether a refresh is needed before

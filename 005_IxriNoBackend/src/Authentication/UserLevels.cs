@@ -25,24 +25,24 @@ namespace IxriNo.Backend.Authentication
 
             if (level.Equals("public", StringComparison.OrdinalIgnoreCase) ||
                 level.Equals("not-authenticated", StringComparison.OrdinalIgnoreCase)) {
-                return 0;
+                return cNotAuthenticated;
             }
 
             if (level.Equals("user", StringComparison.OrdinalIgnoreCase) ||
                 level.Equals("authenticated", StringComparison.OrdinalIgnoreCase)) {
-                return 1;
+                return cAuthenticated;
             }
 
             if (level.Equals("tester", StringComparison.OrdinalIgnoreCase)) {
-                return 2;
+                return cTester;
             }
 
             if (level.Equals("staff", StringComparison.OrdinalIgnoreCase)) {
-                return 3;
+                return cStaff;
             }
 
             if (level.Equals("admin", StringComparison.OrdinalIgnoreCase)) {
-                return 4;
+                return cAdmin;
             }
 
             return -1;
