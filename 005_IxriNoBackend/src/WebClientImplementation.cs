@@ -59,8 +59,7 @@ namespace IxriNo.Backend
 
                         // The response body is buffered into memory. That stream still holds the
                         // data after the response is disposed, and the caller owns it.
-                        var responseStream = await ReadHttpResponseAsync(resource, response, cancellationToken, progressCallback).ConfigureAwait(false);
-                        return responseStream;
+                        return await ReadHttpResponseAsync(resource, response, cancellationToken, progressCallback).ConfigureAwait(false);
                     }
                 }
                 catch (Exception ex)
@@ -98,8 +97,7 @@ namespace IxriNo.Backend
                         // A ranged request must get a partial response. A full 200 reply to a
                         // ranged request is treated as failure.
                         var expectedStatusCode = contentRange != null ? HttpStatusCode.PartialContent : HttpStatusCode.OK;
-                        var responseStream = await ReadHttpResponseAsync(resource, response, cancellationToken, progressCallback, expectedStatusCode).ConfigureAwait(false);
-                        return responseStream;
+                        return await ReadHttpResponseAsync(resource, response, cancellationToken, progressCallback, expectedStatusCode).ConfigureAwait(false);
                     }
                 }
                 catch (Exception ex)

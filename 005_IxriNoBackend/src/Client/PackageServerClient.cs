@@ -64,10 +64,9 @@ namespace IxriNo.Backend.Client
 
             // We're currently using the async+await pattern here.
             // This is waiting for the invoke operation to return before continuing our own method.
-            Response opResponse = await InvokeApiAsync<Response>("get-package-details", opParameters, cancellationToken).ConfigureAwait(false);
+            Response operationResponse = await InvokeApiAsync<Response>("get-package-details", opParameters, cancellationToken).ConfigureAwait(false);
 
             // Ensure response contained expected data
-            Response operationResponse = opResponse;
 
             // Only the count is checked; matching each package is done below.
             if(operationResponse.Packages.Length != packagesToRequest.Length) {
