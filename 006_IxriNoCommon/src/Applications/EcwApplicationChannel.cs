@@ -33,7 +33,7 @@ namespace IxriNo.Common.Applications
             // The executable name depends on the RenderDistance setting. For example, a value of
             // 300 gives "game300.exe". If the setting is missing or not a DWord setting, the
             // default is 750.
-            int rangeMax = (Settings.ApplicationSettings.FirstOrDefault(s => s.Name.Equals("RenderDistance", StringComparison.Ordinal)) as DWordRegistryApplicationSetting)?.Value ?? 750;
+            int rangeMax = (Settings.ApplicationSettings.FirstOrDefault(s => s.Name.Equals("RenderDistance", StringComparison.Ordinal)) as DWordRegistryApplicationSetting)?.Value ?? EcwApplicationSettings.cRenderDistanceDefault;
             return $"game{rangeMax}.exe";
         }
     }

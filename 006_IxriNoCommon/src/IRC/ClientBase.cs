@@ -53,8 +53,8 @@ namespace IxriNo.Common.IRC
       this.RegisterCommandHandler("PRIVMSG", this.HandlePrivMsg);
       this.RegisterCommandHandler("NICK", this.HandleNick);
       this.RegisterCommandHandler("MODE", this.HandleMode);
-      this.RegisterCommandHandler("001", this.HandleWelcome);
-      this.RegisterCommandHandler("353", this.HandleNames);
+      this.RegisterCommandHandler(Replies.RPL_WELCOME, this.HandleWelcome);
+      this.RegisterCommandHandler(Replies.RPL_NAMES, this.HandleNames);
     }
 
     public void Dispose()
@@ -85,7 +85,7 @@ namespace IxriNo.Common.IRC
 
           this.mTcpClient = new TcpClient(AddressFamily.InterNetwork);
 
-          this.mTcpClient.BeginConnect(hostEntry.HostName, (int)port,
+          this.mTcpClient.BeginConnect(hostEntry.HostName, port,
                                        this.TcpClientConnected, this.mTcpClient);
         }
 
