@@ -304,8 +304,7 @@ namespace IxriNo.Launcher
             // A missing user or avatar URI leaves the current avatar unchanged.
             if (user?.AvatarUri != null)
             {
-                var avatarImage = await mMediaProvider.LoadImageFromUriAsync(user.AvatarUri, true).ConfigureAwait(continueOnCapturedContext: false);
-                this.UserAvatar = avatarImage;
+                this.UserAvatar = await mMediaProvider.LoadImageFromUriAsync(user.AvatarUri, true).ConfigureAwait(continueOnCapturedContext: false);
             }
         }
 

@@ -198,7 +198,7 @@ namespace IxriNo.Launcher
                 // handlers run on the thread that called Load when it has one.
                 var progress = new Progress<PackageDownloadProgress>((p) =>
                 {
-                    ProgressCallback?.Invoke((ulong)p.BytesDownloaded, (ulong)p.BytesTotal, UserState);
+                    ProgressCallback?.Invoke(p.BytesDownloaded, p.BytesTotal, UserState);
                 });
                 mPackageDownloader.DownloadPackageAsync(Package, progress).ContinueWith(t =>
                 {

@@ -72,9 +72,7 @@ namespace IxriNo.Launcher.Lobby
 
 			if(user?.AvatarUri != null)
 			{
-				var avatar = await mMediaProvider.LoadImageFromUriAsync(user.AvatarUri).ConfigureAwait(false);
-
-				Avatar = avatar;
+				Avatar = await mMediaProvider.LoadImageFromUriAsync(user.AvatarUri).ConfigureAwait(false);
 			}
 		}
 	}

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -165,7 +164,7 @@ namespace IxriNo.Launcher.Pages.ServerBrowser
 			else
 			{
 				JoinServerAction = new ActionViewModel(Localisation.BUTTON_JOIN_SERVER,
-					(ICommand)App.RootContainer.Resolve<JoinServerCommand>(
+					App.RootContainer.Resolve<JoinServerCommand>(
 						new DependencyOverride<IApplicationChannel>(Model.DefaultChannel),
 						new DependencyOverride<IGameServer>(Model)
 					), null, Localisation.BUTTON_JOIN_SERVER_TOOLTIP);

@@ -452,9 +452,7 @@ namespace IxriNo.Launcher.Servicing.Legacy
             var gmd = new GameManifestDownloader(this.mPackageDownloader, this.mDiagnostics);
             try
             {
-                var manifest = await gmd.DownloadManifestAsync(this.Application.Id, this.TargetGameVersion).ConfigureAwait(false);
-
-                this.TargetManifest = manifest;
+                this.TargetManifest = await gmd.DownloadManifestAsync(this.Application.Id, this.TargetGameVersion).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -469,8 +467,7 @@ namespace IxriNo.Launcher.Servicing.Legacy
                 try
                 {
                     //Start from the current version
-                    var manifest = await gmd.DownloadManifestAsync(this.Application.Id, this.SourceGameVersion).ConfigureAwait(false);
-                    this.SourceManifest = manifest;
+                    this.SourceManifest = await gmd.DownloadManifestAsync(this.Application.Id, this.SourceGameVersion).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
