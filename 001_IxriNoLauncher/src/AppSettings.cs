@@ -53,7 +53,7 @@ namespace IxriNo.Launcher
                 AlwaysUpdateLauncher = mRegistry.ReadDWordAsBool(mApplicationPaths.CurrentUserRegistryKey, "AlwaysUpdateLauncher", false).Value;
                 // The stored number is cast without a range check, so a value outside the enum is
                 // kept as it is.
-                JoinVoiceServerChoice = (AppSettings.JoinVoiceServerChoiceValue)mRegistry.ReadDWord(mApplicationPaths.CurrentUserRegistryKey, "JoinVoiceServerChoice", 0).Value;
+                JoinVoiceServerChoice = (AppSettings.JoinVoiceServerChoiceValue)mRegistry.ReadDWord(mApplicationPaths.CurrentUserRegistryKey, "JoinVoiceServerChoice", (int)JoinVoiceServerChoiceValue.ALWAYS_ASK).Value;
             }
             catch (Exception ex)
             {
