@@ -52,12 +52,12 @@ namespace IxriNo.Launcher.Pages.AppBrowser
 			get => mSelectedApplication;
 			set
 			{
-				// Holds the previous application, not a channel, so its selection flag and
-				// channel-list handler can be released after the change.
-				var oldSelectedChannel = mSelectedApplication;
+				// Holds the previous application, so its selection flag and channel-list handler
+				// can be released after the change.
+				var oldSelectedApplication = mSelectedApplication;
 				if (SetProperty(ref mSelectedApplication, value, nameof(SelectedApplication)))
 				{
-					OnSelectedApplicationChanged(oldSelectedChannel);
+					OnSelectedApplicationChanged(oldSelectedApplication);
 				}
 			}
 		}
@@ -465,12 +465,12 @@ namespace IxriNo.Launcher.Pages.AppBrowser
 
 		private void ExecuteOpenGameSettings(object obj)
 		{
-			var selectedApplication = SelectedApplicationChannel;
-			if (selectedApplication != null)
+			var selectedApplicationChannel = SelectedApplicationChannel;
+			if (selectedApplicationChannel != null)
 			{
 				try
 				{
-					var vm = mContainer.Resolve<GameSettingsViewModel>(new DependencyOverride<IApplicationChannel>(selectedApplication.Channel));
+					var vm = mContainer.Resolve<GameSettingsViewModel>(new DependencyOverride<IApplicationChannel>(selectedApplicationChannel.Channel));
 					var window = new GameSettingsDialog()
 					{
 						DataContext = vm
