@@ -254,8 +254,7 @@ namespace IxriNo.ApplicationServicing.Generic
         /// </returns>
         private static Package CreateBackendPackage(IManifestPackage package)
         {
-            var backendPackage = new Package(package.PackageName, package.Category, package.SubCategory, package.Version);
-            return backendPackage;
+            return new Package(package.PackageName, package.Category, package.SubCategory, package.Version);
         }
 
         /// <summary>

@@ -85,8 +85,7 @@ namespace IxriNo.CommonUI.News
     {
       // ConfigureAwait(false) means the assignment and notification below may run off the UI
       // thread.
-      ImageSource? imageSource = await mMediaProvider.LoadImageFromUriAsync(mNewsArticle.ImageUri, true).ConfigureAwait(false);
-      Image = imageSource;
+      Image = await mMediaProvider.LoadImageFromUriAsync(mNewsArticle.ImageUri, true).ConfigureAwait(false);
       NotifyPropertyChanged(nameof(Image));
     }
 
