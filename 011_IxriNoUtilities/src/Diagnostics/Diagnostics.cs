@@ -31,20 +31,20 @@ namespace IxriNo.Utilities.Diagnostics
 		}
 
 
-		private void Log(LogSeverity error, string message, object[] args)
+		private void Log(LogSeverity severity, string message, object[] args)
 		{
 			// String.Format throws FormatException when a placeholder index exceeds the args
 			// supplied, and ArgumentNullException for a null message.
 			LogError(new Exception(String.Format(message, args)));
 		}
 
-		private void Log(LogSeverity error, Exception exception)
+		private void Log(LogSeverity severity, Exception exception)
 		{
 			// Every overload ends here, handing the exception to the shared logger.
 			Utilities.LogError(exception);
 		}
 
-		private void Log(LogSeverity error, string message, Exception exception)
+		private void Log(LogSeverity severity, string message, Exception exception)
 		{
 			// The caller's exception becomes the inner exception, so its type and stack trace
 			// travel with the message.
