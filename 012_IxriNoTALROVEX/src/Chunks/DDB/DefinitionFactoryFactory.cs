@@ -14,11 +14,11 @@ namespace IxriNo.TALROVEX.Chunks.DDB
         private static readonly IReadOnlyDictionary<uint, IChunkFactoryRegistrant> cRegistrations = new Dictionary<uint, IChunkFactoryRegistrant>()
         {
             { AudibleSoundDefinitionChunk.cChunkType,    new ChunkFactoryRegistrant<AudibleSoundDefinitionChunk>() },
-            { 262433U,        new ChunkFactoryRegistrant<SpawnerDefinitionChunk>() },
-            { 262439U,        new ChunkFactoryRegistrant<WeaponDefinitionChunk>() },
+            { SpawnerDefinitionChunk.cChunkType,        new ChunkFactoryRegistrant<SpawnerDefinitionChunk>() },
+            { WeaponDefinitionChunk.cChunkType,        new ChunkFactoryRegistrant<WeaponDefinitionChunk>() },
             { AmmoDefinitionChunk.cChunkType,        new ChunkFactoryRegistrant<AmmoDefinitionChunk>() },
             { ExplosionDefinitionChunk.cChunkType,        new ChunkFactoryRegistrant<ExplosionDefinitionChunk>() },
-            { 262415U,        new ChunkFactoryRegistrant<SoldierDefinitionChunk>() },
+            { SoldierDefinitionChunk.cChunkType,        new ChunkFactoryRegistrant<SoldierDefinitionChunk>() },
         };
     }
 }

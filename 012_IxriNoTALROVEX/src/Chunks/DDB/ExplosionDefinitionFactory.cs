@@ -19,7 +19,7 @@ namespace IxriNo.TALROVEX.Chunks.DDB
         private static readonly IReadOnlyDictionary<uint, IChunkFactoryRegistrant> cRegistrations =
             new Dictionary<uint, IChunkFactoryRegistrant>
             {
-                {0x033C0356, new DelegateChunkFactoryRegistrant(() => new DefinitionContainerChunk(0x033C0356))},
+                {ExplosionDefinitionChunk.cIdContainerChunkType, new DelegateChunkFactoryRegistrant(() => new DefinitionContainerChunk(ExplosionDefinitionChunk.cIdContainerChunkType))},
                 {ExplosionVariablesChunk.cChunkType, new ChunkFactoryRegistrant<ExplosionVariablesChunk>()}
             };
 

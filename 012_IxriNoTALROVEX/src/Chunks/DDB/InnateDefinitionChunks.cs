@@ -154,7 +154,7 @@ namespace IxriNo.TALROVEX.Chunks.DDB
                     new DelegateChunkFactoryRegistrant(() => new DefinitionContainerChunk(BaseGameObjectDefinitionChunk.cDefinitionContainerChunkType))
                 },
                 {
-                    0x00000100,
+                    DefinitionIdChunk.cChunkType,
                     new ChunkFactoryRegistrant<DefinitionIdChunk>()
                 }
             };

@@ -50,11 +50,11 @@ namespace IxriNo.TALROVEX.Chunks.DDB
                     new DelegateChunkFactoryRegistrant(() => new DefinitionContainerChunk(WeaponDefinitionChunk.cIdContainerChunkType))
                 },
                 {
-                    0x47D43D46,
+                    WeaponVariablesChunk.cChunkType,
                     new ChunkFactoryRegistrant<WeaponVariablesChunk>()
                 },
                 {
-                    0x47D43D48,
+                    WeaponVariables2Chunk.cChunkType,
                     new ChunkFactoryRegistrant<WeaponVariables2Chunk>()
                 }
             };

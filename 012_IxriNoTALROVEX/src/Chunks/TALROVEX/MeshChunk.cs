@@ -17,7 +17,7 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX
 	{
 		public const uint cChunkTypeId = 0x00000000;
 
-		public override uint ChunkType { get => 0; }
+		public override uint ChunkType { get => cChunkTypeId; }
 		internal MeshHeaderChunk Header => this.Children.FirstOrDefault() as MeshHeaderChunk;
 		public string Name => Header.MeshName;
 		public string ContainerName => Header.ContainerName;

@@ -87,7 +87,7 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX
 
     #region Properties
 
-    public override uint ChunkType => 0x02;
+    public override uint ChunkType => cChunkTypeId;
 
     #endregion
 
@@ -135,7 +135,7 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX
 
     #region Properties
 
-    public override uint ChunkType => 0x03;
+    public override uint ChunkType => cChunkTypeId;
 
     #endregion
 
