@@ -115,12 +115,12 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX
 			// byte, so a 10-character name gets 6 zeros.
 			for (int i = this.Name.Length; i < MaxNameLength; ++i)
 			{
-				StreamIO.WriteUInt8(dest, (byte)0);
+				StreamIO.WriteUInt8(dest, 0);
 			}
 			StreamIO.WriteString(dest, this.HierarchyName, Encoding.GetEncoding(1252));
 			for (int i = this.HierarchyName.Length; i < MaxNameLength; ++i)
 			{
-				StreamIO.WriteUInt8(dest, (byte)0);
+				StreamIO.WriteUInt8(dest, 0);
 			}
 		}
 	}

@@ -114,13 +114,13 @@ namespace IxriNo.TALROVEX.Chunks.TALROVEX {
             StreamIO.WriteFloat(dest, Acceleration.X);
             StreamIO.WriteFloat(dest, Acceleration.Y);
             StreamIO.WriteFloat(dest, Acceleration.Z);
-            StreamIO.WriteUInt8(dest, ((Rgb)StartColour).Red);
-            StreamIO.WriteUInt8(dest, ((Rgb)StartColour).Green);
-            StreamIO.WriteUInt8(dest, ((Rgb)StartColour).Blue);
+            StreamIO.WriteUInt8(dest, StartColour.Red);
+            StreamIO.WriteUInt8(dest, StartColour.Green);
+            StreamIO.WriteUInt8(dest, StartColour.Blue);
             StreamIO.WriteUInt8(dest, StartColour.Alpha);
-            StreamIO.WriteUInt8(dest, ((Rgb)EndColour).Red);
-            StreamIO.WriteUInt8(dest, ((Rgb)EndColour).Green);
-            StreamIO.WriteUInt8(dest, ((Rgb)EndColour).Blue);
+            StreamIO.WriteUInt8(dest, EndColour.Red);
+            StreamIO.WriteUInt8(dest, EndColour.Green);
+            StreamIO.WriteUInt8(dest, EndColour.Blue);
             StreamIO.WriteUInt8(dest, EndColour.Alpha);
         }
 
