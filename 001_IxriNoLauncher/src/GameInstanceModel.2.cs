@@ -74,30 +74,31 @@ namespace IxriNo.Launcher
             CurrentGameInstance.GameProcess.EnableRaisingEvents = true;
             CurrentGameInstance.GameProcess.Exited += GameInstanceExited;
 
-            if (gameServer != null)
-            {
-                string nickname = AppSettings.Instance.Nickname;
-
-                // HasFlag with the combined value needs both ReqPublic and ReqAuthenticated; in
-                // that case the account username replaces the nickname.
-                if (gameServer.Flags.HasFlag(GameServerFlags.ReqPublic | GameServerFlags.ReqAuthenticated))
-                    nickname = mAuthenticationModel.User.Username;
-
-                CurrentGameInstance.GameProcess.StartInfo = gameServer.CreateJoinServerProcessStartInfo(nickname, password);
-            }
-            else
-            {
-                CurrentGameInstance.GameProcess.StartInfo = channel.CreateProcessStartInfo();
-            }
-
+            // The start info is built inside the try, so a failure there also frees the slot.
             try
             {
+                if (gameServer != null)
+                {
+                    string nickname = AppSettings.Instance.Nickname;
+
+                    // HasFlag with the combined value needs both ReqPublic and ReqAuthenticated; in
+                    // that case the account username replaces the nickname.
+                    if (gameServer.Flags.HasFlag(GameServerFlags.ReqPublic | GameServerFlags.ReqAuthenticated))
+                        nickname = mAuthenticationModel.User.Username;
+
+                    CurrentGameInstance.GameProcess.StartInfo = gameServer.CreateJoinServerProcessStartInfo(nickname, password);
+                }
+                else
+                {
+                    CurrentGameInstance.GameProcess.StartInfo = channel.CreateProcessStartInfo();
+                }
+
                 CurrentGameInstance.GameProcess.Start();
             }
             catch (Exception ex)
             {
-                // On failure the slot is freed and the async operation completed, so a later
-                // launch can go ahead.
+                // On a failed start, or start info that could not be built, the slot is freed and
+                // the async operation completed, so a later launch can go ahead.
                 mDiagnostics.LogError("Failed to launch " + CurrentGameInstance.GameProcess.StartInfo.FileName, ex);
 
                 CurrentGameInstance.GameProcess.Exited -= GameInstanceExited;

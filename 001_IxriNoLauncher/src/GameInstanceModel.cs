@@ -104,34 +104,36 @@ namespace IxriNo.Launcher
             this.CurrentGameInstance.GameProcess.EnableRaisingEvents = true;
             this.CurrentGameInstance.GameProcess.Exited += GameProcess_Exited;
 
-            if (gameServer != null)
-            {
-                string nickname = userSettings.Nickname;
-                // Servers with this flag take the account username as the nickname, which assumes
-                // a signed-in user: the join command asks a logged-out user to log in first.
-                if (gameServer.Flags.HasFlag(GameServerFlags.GameSpyAuthenticatedUseAccountName))
-                {
-                    nickname = mAuthenticationModel.User.Username;
-                }
-
-                this.CurrentGameInstance.GameProcess.StartInfo = gameServer.CreateJoinServerProcessStartInfo(channel, nickname, password);
-            }
-            else
-            {
-                this.CurrentGameInstance.GameProcess.StartInfo = channel.CreateProcessStartInfo();
-            }
-
+            // The start info is built inside the try, so a failure there also frees the slot.
             try
             {
+                if (gameServer != null)
+                {
+                    string nickname = userSettings.Nickname;
+                    // Servers with this flag take the account username as the nickname, which
+                    // assumes a signed-in user: the join command asks a logged-out user to log in
+                    // first.
+                    if (gameServer.Flags.HasFlag(GameServerFlags.GameSpyAuthenticatedUseAccountName))
+                    {
+                        nickname = mAuthenticationModel.User.Username;
+                    }
+
+                    this.CurrentGameInstance.GameProcess.StartInfo = gameServer.CreateJoinServerProcessStartInfo(channel, nickname, password);
+                }
+                else
+                {
+                    this.CurrentGameInstance.GameProcess.StartInfo = channel.CreateProcessStartInfo();
+                }
+
                 this.CurrentGameInstance.GameProcess.Start();
             }
             catch (Exception e)
             {
                 mDiagnostics.LogError($"Failed to launch '{channel.Application.Id}.{channel.Id}' - at file path '{this.CurrentGameInstance.GameProcess.StartInfo.FileName}' (working directory '{this.CurrentGameInstance.GameProcess.StartInfo.WorkingDirectory}')", e);
 
-                // After a failed start the handler is detached and the slot is cleared so a later
-                // launch can proceed. Returning false instead of throwing lets callers treat this
-                // like a busy slot.
+                // After a failed start, or start info that could not be built, the handler is
+                // detached and the slot is cleared so a later launch can proceed. Returning false
+                // instead of throwing lets callers treat this like a busy slot.
                 this.CurrentGameInstance.GameProcess.Exited -= GameProcess_Exited;
                 this.CurrentGameInstance.GameProcess.Dispose();
                 this.CurrentGameInstance = null;

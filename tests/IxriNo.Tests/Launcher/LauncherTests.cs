@@ -302,6 +302,10 @@ namespace IxriNo.Tests.Launcher
             File.Delete(game);
             Assert.False(model.LaunchGameInstance(channel, user));
             Assert.Null(model.CurrentGameInstance);
+            // So is a server that takes the account name while nobody is signed in.
+            server.Flags = GameServerFlags.GameSpyAuthenticatedUseAccountName;
+            Assert.False(model.LaunchGameInstance(channel, user, server));
+            Assert.Null(model.CurrentGameInstance);
             Assert.Equal(2, launched.Count);
         }
 
