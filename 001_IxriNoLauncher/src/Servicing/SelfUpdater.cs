@@ -360,9 +360,9 @@ namespace IxriNo.Launcher.Servicing
                 var backupPath = filePath.Substring(mApplicationInfo.Directory.Length);
                 var destinationfile = Path.Combine(BackupDirectory, backupPath);
 
-                // ensure backup directory is available
-                if (!Directory.Exists(BackupDirectory))
-                    Directory.CreateDirectory(BackupDirectory);
+                // ensure the file's folder in the backup directory is available
+                if (!Directory.Exists(Path.GetDirectoryName(destinationfile)))
+                    Directory.CreateDirectory(Path.GetDirectoryName(destinationfile));
 
                 // move file to backup dir
                 File.Move(filePath, destinationfile);
