@@ -34,10 +34,11 @@ namespace IxriNo.Launcher
             // The backing field is set directly so that no change events fire before DataContext
             // and the commands exist.
             mNickname = AppSettings.Instance.Nickname;
-            DataContext = this;
 
             SaveCommand = new DelegateCommand(ExecuteSave, CanExecuteSave);
             CancelCommand = new DelegateCommand(ExecuteCancel);
+            // Set once the commands exist: the bindings read them when the data context is set.
+            DataContext = this;
         }
 
         private bool CanExecuteSave(object sender)
